@@ -49,8 +49,8 @@ public partial class CaptureApp : System.Windows.Application
         }
 
         var msg = recordMode
-            ? new ToolMessage("record", Action: "start", FramePath: framePath)
-            : new ToolMessage("open-capture", FramePath: framePath);
+            ? new ToolMessage("record", Action: "start", Frame: framePath)
+            : new ToolMessage("open-capture", Frame: framePath);
 
         // 单实例认领
         _host = ToolHost.Claim("zendevan", startTray: true);

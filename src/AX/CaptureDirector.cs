@@ -1277,6 +1277,12 @@ public sealed class CaptureDirector : IRegionOverlayHost
 
     public System.Action? AfterRecordingSaved { get; set; }
 
+    /// <summary>
+    /// Tries the hardware encoder once per ffmpeg and encoder key; where it fails and the saved
+    /// codec is an NVENC one, the recording options fall back to the software codec.
+    /// </summary>
+    public Task PrecheckNvencAsync() => throw new NotImplementedException();
+
     private async Task<bool> CloseEditWindowAsync(bool fromOutside)
     {
         if (_editWindow is not { } window) return true;

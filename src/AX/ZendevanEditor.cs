@@ -1018,16 +1018,16 @@ public sealed partial class ZendevanEditor : Window
 		var before = _edit.Project;
 		if (!Run(new TrimClip(id, edge, frame, false, true)))
 			return false;
-		var verb = edge == ClipEdge.Start ? "앞" : "끝";
+		var verb = edge == ClipEdge.Head ? "앞" : "끝";
 		// 바뀌지 않았으면 바뀌었다 말하지 않는다.
 		if (ReferenceEquals(before, _edit.Project)
 			|| ProjectQueries.FindClip(_edit.Project, id) is not { } clip)
 		{
 			Tell($"클립 {verb}을 더 다듬을 수 없습니다 · 원본 "
-				+ $"{(edge == ClipEdge.Start ? "처음" : "끝")} · 이웃 클립에 닿았습니다");
+				+ $"{(edge == ClipEdge.Head ? "처음" : "끝")} · 이웃 클립에 닿았습니다");
 			return false;
 		}
-		Tell($"클립 {verb}을 다듬었습니다 · {Clock(edge == ClipEdge.Start ? clip.Start : clip.End)} · 되돌리기 {KeyText("edit.undo")}");
+		Tell($"클립 {verb}을 다듬었습니다 · {Clock(edge == ClipEdge.Head ? clip.Start : clip.End)} · 되돌리기 {KeyText("edit.undo")}");
 		return true;
 	}
 
