@@ -1,27 +1,46 @@
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace AX.Capture;
 
 /// <summary>The work files a recording writes before its final .mp4.</summary>
 public static class WorkFiles
 {
-    public static bool IsWorkFile(string name) => throw new NotImplementedException();
+    /// <summary>
+    /// "name.rec.mp4" (the first segment), "name.rec2.mp4" and on (later segments) and their audio,
+    /// "name.rec.sys.wav" and "name.rec.mic.wav" (likewise numbered).
+    /// </summary>
+    private static readonly Regex Pattern = new(@"\.rec\d*(\.(sys|mic))?\.(mp4|wav)$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+
+    public static bool IsWorkFile(string name) => Pattern.IsMatch(name);
 }
 
 /// <summary>What counts as a video, and what lies inside a folder.</summary>
 public static class MediaFolders
 {
-    public static bool IsVideo(string name) => throw new NotImplementedException();
-    public static bool IsInside(string folder, string path) => throw new NotImplementedException();
+    private static readonly string[] VideoEndings = [".mp4", ".mkv", ".mov", ".avi", ".webm", ".m4v", ".wmv"];
+
+    public static bool IsVideo(string name) =>
+        VideoEndings.Contains(Path.GetExtension(name), StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>True when path lies below folder (not the folder itself); case is ignored.</summary>
+    public static bool IsInside(string folder, string path)
+    {
+        var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder)) + Path.DirectorySeparatorChar;
+        return Path.GetFullPath(path).StartsWith(root, StringComparison.OrdinalIgnoreCase);
+    }
 }
 
 /// <summary>The bundled tools in the tools folder beside the program.</summary>
 public static class ToolPaths
 {
     public static string Folder => Path.Combine(AppContext.BaseDirectory, "tools");
-    public static string Ffmpeg => throw new NotImplementedException();
-    public static string Ffprobe => throw new NotImplementedException();
-    public static bool IsMissing(string tool) => throw new NotImplementedException();
+    public static string Ffmpeg => PathOf("ffmpeg");
+    public static string Ffprobe => PathOf("ffprobe");
+
+    public static string PathOf(string tool) => Path.Combine(Folder, OperatingSystem.IsWindows() ? tool + ".exe" : tool);
+
+    public static bool IsMissing(string tool) => !File.Exists(PathOf(tool));
 }
 
 /// <summary>A bundled tool is not where the program looks for it.</summary>
