@@ -48,19 +48,74 @@ public sealed class SettingsFile(string path)
 /// <summary>A typed view of one settings file: read at construction, written whole on Commit.</summary>
 public abstract class SettingsBook<T>
 {
-    protected SettingsBook(string path, T defaults) => throw new NotImplementedException();
+    private readonly SettingsFile _file;
+    private readonly T _defaults;
 
-    public T Current => throw new NotImplementedException();
+    /// <summary>A missing or unreadable file keeps the defaults.</summary>
+    protected SettingsBook(string path, T defaults)
+    {
+        _file = new SettingsFile(path);
+        _defaults = Current = defaults;
+        Reload();
+    }
 
+    public T Current { get; private set; }
+
+    /// <summary>Keys removed from the file when Write leaves them out.</summary>
     protected abstract IReadOnlyCollection<string> Dropped { get; }
     protected abstract void Read(Dictionary<string, string> saved, ref T state);
     protected abstract Dictionary<string, string> Write(T state);
 
-    public void Commit(T state) => throw new NotImplementedException();
-    public void Reload() => throw new NotImplementedException();
+    /// <summary>
+    /// Writes the whole file; keys this book does not write stay as they were, unless they are
+    /// Dropped.
+    /// </summary>
+    public void Commit(T state)
+    {
+        var values = Saved() ?? [];
+        foreach (var key in Dropped) values.Remove(key);
+        foreach (var (key, value) in Write(state)) values[key] = value;
+        _file.Save(values);
+        Current = state;
+    }
 
-    public static TValue? Json<TValue>(Dictionary<string, string> saved, string key) where TValue : class => throw new NotImplementedException();
-    public static bool Flag(Dictionary<string, string> saved, string key, bool fallback) => throw new NotImplementedException();
-    public static (double X, double Y, double W, double H)? ParseFrame(string? text) => throw new NotImplementedException();
-    public static string FormatFrame(double x, double y, double w, double h) => throw new NotImplementedException();
+    public void Reload()
+    {
+        var state = _defaults;
+        if (Saved() is { } saved) Read(saved, ref state);
+        Current = state;
+    }
+
+    private Dictionary<string, string>? Saved()
+    {
+        try { return _file.Load(); }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException) { return null; }
+    }
+
+    /// <summary>Null when the key is missing or its value is not valid JSON.</summary>
+    public static TValue? Json<TValue>(Dictionary<string, string> saved, string key) where TValue : class
+    {
+        if (!saved.TryGetValue(key, out var raw)) return null;
+        try { return JsonSerializer.Deserialize<TValue>(raw); }
+        catch (JsonException) { return null; }
+    }
+
+    public static bool Flag(Dictionary<string, string> saved, string key, bool fallback) =>
+        saved.TryGetValue(key, out var raw) && bool.TryParse(raw, out var on) ? on : fallback;
+
+    /// <summary>Reads "x,y,w,h" (invariant culture); null unless all four are finite and the size is positive.</summary>
+    public static (double X, double Y, double W, double H)? ParseFrame(string? text)
+    {
+        var parts = text?.Split(',');
+        if (parts is not { Length: 4 }) return null;
+        var v = new double[4];
+        for (var i = 0; i < 4; i++)
+            if (!double.TryParse(parts[i], NumberStyles.Float, CultureInfo.InvariantCulture, out v[i]) || !double.IsFinite(v[i]))
+                return null;
+        return v[2] > 0 && v[3] > 0 ? (v[0], v[1], v[2], v[3]) : null;
+    }
+
+    /// <summary>The text ParseFrame reads back to the same values.</summary>
+    public static string FormatFrame(double x, double y, double w, double h) =>
+        string.Join(",", new[] { x, y, w, h }.Select(v => v.ToString("R", CultureInfo.InvariantCulture)));
 }
