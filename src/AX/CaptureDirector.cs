@@ -1281,7 +1281,29 @@ public sealed class CaptureDirector : IRegionOverlayHost
     /// Tries the hardware encoder once per ffmpeg and encoder key; where it fails and the saved
     /// codec is an NVENC one, the recording options fall back to the software codec.
     /// </summary>
-    public Task PrecheckNvencAsync() => throw new NotImplementedException();
+    public async Task PrecheckNvencAsync()
+    {
+        try
+        {
+            if (ToolPaths.IsMissing("ffmpeg")) return;
+            // The key changes when the bundled ffmpeg is replaced, so a new build is tried again.
+            var tool = new FileInfo(ToolPaths.Ffmpeg);
+            var key = $"{tool.FullName}|{tool.Length}|{tool.LastWriteTimeUtc.Ticks}|h264_nvenc";
+            if (_capture.NvencChecked == key) return;
+            var (code, _, error) = await RecordingSession.RunAsync("ffmpeg",
+                ["-hide_banner", "-nostdin", "-loglevel", "error", "-f", "lavfi", "-i", "color=s=256x256", "-frames:v", "1", "-c:v", "h264_nvenc", "-f", "null", "-"]);
+            if (code != 0 && _capture.Recording.Codec.EndsWith("_nvenc", StringComparison.Ordinal))
+            {
+                SaveRecording(_capture.Recording with { Codec = EncodingProfile.SoftwareCodec });
+                Tell("NVIDIA 하드웨어 인코더를 쓸 수 없어 소프트웨어 인코더(libx264)로 녹화합니다" + (error.Length > 0 ? " · " + error : ""));
+            }
+            _capture.SetNvencChecked(key);
+        }
+        catch (Exception ex)
+        {
+            CrashGuard.Log("nvenc-precheck", ex);
+        }
+    }
 
     private async Task<bool> CloseEditWindowAsync(bool fromOutside)
     {

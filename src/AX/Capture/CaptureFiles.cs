@@ -1,4 +1,5 @@
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 
 namespace AX.Capture;
@@ -51,7 +52,40 @@ public sealed class BundledToolMissingException(string tool, string folder)
 }
 
 /// <summary>Which desktop takes input now.</summary>
-public static class InputDesktop
+public static partial class InputDesktop
 {
-    public static bool IsUserDesktop() => throw new NotImplementedException();
+    private const int UoiName = 2;
+    private const uint DesktopReadObjects = 0x0001;
+
+    /// <summary>
+    /// True while the user's own desktop ("Default") takes input; a secure desktop (UAC, sign-in)
+    /// refuses to open or has another name. Always true off Windows.
+    /// </summary>
+    public static bool IsUserDesktop()
+    {
+        if (!OperatingSystem.IsWindows()) return true;
+        var desktop = OpenInputDesktop(0, false, DesktopReadObjects);
+        if (desktop == IntPtr.Zero) return false;
+        try
+        {
+            var name = new char[64];
+            return GetUserObjectInformation(desktop, UoiName, name, name.Length * sizeof(char), out _)
+                && new string(name).TrimEnd('\0') == "Default";
+        }
+        finally
+        {
+            CloseDesktop(desktop);
+        }
+    }
+
+    [LibraryImport("user32.dll")]
+    private static partial IntPtr OpenInputDesktop(uint flags, [MarshalAs(UnmanagedType.Bool)] bool inherit, uint access);
+
+    [LibraryImport("user32.dll", EntryPoint = "GetUserObjectInformationW", StringMarshalling = StringMarshalling.Utf16)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static partial bool GetUserObjectInformation(IntPtr handle, int index, [Out] char[] info, int length, out int needed);
+
+    [LibraryImport("user32.dll")]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static partial bool CloseDesktop(IntPtr desktop);
 }
