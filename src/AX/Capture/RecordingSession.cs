@@ -72,8 +72,8 @@ public sealed class RecordingSession : IDisposable
     /// <summary>Fatal when ffmpeg ended for a reason reopening won't mend (the encoder, the disk).</summary>
     public (bool Fatal, string Message) Diagnose()
     {
-        var error = VideoError ?? "";
         if (CaptureLostReason is { } lost) return (false, lost);
+        var error = VideoError ?? "";
         if (EncoderFault.IsMatch(error) || DiskFault.IsMatch(error)) return (true, error);
         return (false, error.Length > 0 ? error : "녹화 프로그램이 멈췄습니다");
     }
@@ -162,8 +162,8 @@ public sealed class RecordingSession : IDisposable
         _video = video;
         _segments = index;
         var warnings = new List<string>();
-        if (options.SystemAudio) _system = OpenAudio(true, options.SystemDevice, WorkPath(index, ".sys"), warnings);
-        if (options.Microphone) _mic = OpenAudio(false, options.MicDevice, WorkPath(index, ".mic"), warnings);
+        if (options.SystemAudio) _system = OpenAudio(true, options.SystemDevice, WorkPath(index, ".sys"), video.StartedAt, warnings);
+        if (options.Microphone) _mic = OpenAudio(false, options.MicDevice, WorkPath(index, ".mic"), video.StartedAt, warnings);
         return warnings;
     }
 
@@ -186,12 +186,12 @@ public sealed class RecordingSession : IDisposable
     private string WorkPath(int index, string kind) =>
         $"{_stem}.rec{(index == 1 ? "" : index)}{kind}.{(kind.Length == 0 ? "mp4" : "wav")}";
 
-    private AudioTrack? OpenAudio(bool loopback, string device, string path, List<string> warnings)
+    private AudioTrack? OpenAudio(bool loopback, string device, string path, long startedAt, List<string> warnings)
     {
         var label = loopback ? "시스템 소리" : "마이크";
         try
         {
-            return new AudioTrack(label, loopback, device, path);
+            return new AudioTrack(label, loopback, device, path, startedAt);
         }
         catch (Exception ex)
         {
@@ -218,7 +218,7 @@ public sealed class RecordingSession : IDisposable
 
     /// <summary>
     /// Joins the segments of stem into stem.mp4 and removes the work files. Video is copied when all
-    /// segments share codec and size, else re-encoded to the first one's size; each segment's audio
+    /// segments share codec and size, else re-encoded to the first one's size at the options' rate; each segment's audio
     /// (the mix of its sources at their volumes, or silence) is cut to its video's length.
     /// </summary>
     private static async Task<string> JoinAsync(string stem, RecordingOptions options, bool storeProfile, List<string> warnings)
@@ -266,7 +266,7 @@ public sealed class RecordingSession : IDisposable
             var (_, duration, audio) = parts[i];
             if (!copy)
             {
-                filters.Add($"[{i}:v]scale={width}:{height}:force_original_aspect_ratio=decrease,pad={width}:{height}:-1:-1,setsar=1[v{i}]");
+                filters.Add($"[{i}:v]fps={options.Fps},scale={width}:{height}:force_original_aspect_ratio=decrease,pad={width}:{height}:-1:-1,setsar=1[v{i}]");
                 joined += $"[v{i}]";
             }
             if (!hasAudio) continue;
@@ -366,6 +366,8 @@ public sealed class RecordingSession : IDisposable
         private Recorder(Process process, string codec) => (_process, Codec) = (process, codec);
 
         public string Codec { get; }
+        /// <summary>When ffmpeg was launched (Stopwatch ticks): the audio's clock starts there too.</summary>
+        public long StartedAt { get; } = Stopwatch.GetTimestamp();
         public string? LastLine { get; private set; }
         public bool Lost { get; private set; }
         public bool Stopped { get; private set; }
@@ -425,30 +427,27 @@ public sealed class RecordingSession : IDisposable
         public void Dispose() => _process.Dispose();
     }
 
+#pragma warning disable CS0618 // The event-based capture classes, marked obsolete in favour of WasapiRecorder, still work.
     /// <summary>One WASAPI source (system loopback or a microphone) written into a .wav work file.</summary>
     private sealed class AudioTrack
     {
-#pragma warning disable CS0618
         private readonly WasapiCapture _capture;
-#pragma warning restore CS0618
         private readonly WaveFileWriter _writer;
         /// <summary>One second of silence; also the lock of the writer.</summary>
         private readonly byte[] _silence;
-        private readonly Stopwatch _clock = new();
+        private readonly long _startedAt;
         private readonly ManualResetEventSlim _stopped = new();
         private long _flushed;
         private bool _closed;
 
-        public AudioTrack(string label, bool loopback, string device, string path)
+        public AudioTrack(string label, bool loopback, string device, string path, long startedAt)
         {
-            Label = label;
+            (Label, _startedAt) = (label, startedAt);
             using (var devices = new MMDeviceEnumerator())
             {
                 var endpoint = device.Length > 0 ? devices.GetDevice(device)
                     : devices.GetDefaultAudioEndpoint(loopback ? DataFlow.Render : DataFlow.Capture, Role.Console);
-#pragma warning disable CS0618 // The event-based capture classes, marked obsolete in favour of WasapiRecorder, still work.
                 _capture = loopback ? new WasapiLoopbackCapture(endpoint) : new WasapiCapture(endpoint);
-#pragma warning restore CS0618
             }
             _silence = new byte[_capture.WaveFormat.AverageBytesPerSecond];
             try
@@ -460,7 +459,6 @@ public sealed class RecordingSession : IDisposable
                     Failure = e.Exception;
                     _stopped.Set();
                 };
-                _clock.Start();
                 _capture.StartRecording();
             }
             catch
@@ -479,10 +477,11 @@ public sealed class RecordingSession : IDisposable
             lock (_silence)
             {
                 if (_closed) return;
-                // Loopback delivers nothing while the system is silent: the gap is filled with
-                // silence so the sound stays in step with the video. Under a tenth of a second is jitter.
+                // Loopback delivers nothing while the system is silent, and sound starts after
+                // ffmpeg: gaps are filled with silence so the sound stays in step with the video.
+                // Under a tenth of a second is jitter.
                 var block = _writer.WaveFormat.BlockAlign;
-                var gap = (long)(_clock.Elapsed.TotalSeconds * _silence.Length) / block * block - _writer.Length - e.BytesRecorded;
+                var gap = (long)(Stopwatch.GetElapsedTime(_startedAt).TotalSeconds * _silence.Length) / block * block - _writer.Length - e.BytesRecorded;
                 if (gap > _silence.Length / 10)
                     for (; gap > 0; gap -= _silence.Length) _writer.Write(_silence, 0, (int)Math.Min(gap, _silence.Length));
                 _writer.Write(e.BufferSpan);
@@ -505,4 +504,5 @@ public sealed class RecordingSession : IDisposable
             _capture.Dispose();
         }
     }
+#pragma warning restore CS0618
 }
