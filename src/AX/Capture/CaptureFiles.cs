@@ -18,7 +18,7 @@ public static class WorkFiles
 /// <summary>What counts as a video, and what lies inside a folder.</summary>
 public static class MediaFolders
 {
-    private static readonly string[] VideoEndings = [".mp4", ".mkv", ".mov", ".avi", ".webm", ".m4v", ".wmv"];
+    public static readonly string[] VideoEndings = [".mp4", ".mkv", ".mov", ".avi", ".webm", ".m4v", ".wmv"];
 
     public static bool IsVideo(string name) =>
         VideoEndings.Contains(Path.GetExtension(name), StringComparer.OrdinalIgnoreCase);
