@@ -1,5 +1,3 @@
-using System.Diagnostics;
-
 namespace Zendevan.Tests;
 
 public class ExportTests
@@ -9,18 +7,6 @@ public class ExportTests
         public void Report(double value) => report(value);
     }
 
-    private static string Run(string tool, params string[] args)
-    {
-        var info = new ProcessStartInfo(tool) { RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var arg in args) info.ArgumentList.Add(arg);
-        using var process = Process.Start(info)!;
-        var error = process.StandardError.ReadToEndAsync();
-        var output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        Assert.True(process.ExitCode == 0, error.Result);
-        return output;
-    }
-
     // A 2 s, 25 fps source with sound (50 frames) in a new folder, opened as the editor opens it.
     private static (string Folder, EditSession Session) Source()
     {
@@ -28,7 +14,7 @@ public class ExportTests
         var folder = Path.Combine(Path.GetTempPath(), "zd-export-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);
         var path = Path.Combine(folder, "src.mp4");
-        Run(ToolPaths.Ffmpeg, "-v", "error", "-f", "lavfi", "-i", "testsrc=size=160x120:rate=25:duration=2", "-f", "lavfi",
+        ToolLinks.Run("ffmpeg", "-v", "error", "-f", "lavfi", "-i", "testsrc=size=160x120:rate=25:duration=2", "-f", "lavfi",
             "-i", "sine=duration=2", "-c:v", "libx264", "-preset", "ultrafast", "-pix_fmt", "yuv420p", "-c:a", "aac", "-shortest", path);
         return (folder, EditSession.FromVideo(path, new MediaProbe(2, true, 25, true, null)));
     }
@@ -42,7 +28,7 @@ public class ExportTests
     private static int Luma(string file, double at, string folder)
     {
         var raw = Path.Combine(folder, "frame.gray");
-        Run(ToolPaths.Ffmpeg, "-v", "error", "-y", "-ss", at.ToString(System.Globalization.CultureInfo.InvariantCulture), "-i", file,
+        ToolLinks.Run("ffmpeg", "-v", "error", "-y", "-ss", at.ToString(System.Globalization.CultureInfo.InvariantCulture), "-i", file,
             "-frames:v", "1", "-vf", "scale=1:1,format=gray", "-f", "rawvideo", raw);
         var value = File.ReadAllBytes(raw)[0];
         File.Delete(raw);
@@ -66,10 +52,10 @@ public class ExportTests
 
         Assert.True(outcome.Output == output, outcome.Status);
         Assert.Equal(["src-trim1.mp4", "src.mp4"], Directory.GetFiles(folder).Select(Path.GetFileName).Order());
-        var duration = double.Parse(Run(ToolPaths.Ffprobe, "-v", "error", "-show_entries", "format=duration", "-of", "csv=p=0", output),
+        var duration = double.Parse(ToolLinks.Run("ffprobe", "-v", "error", "-show_entries", "format=duration", "-of", "csv=p=0", output),
             System.Globalization.CultureInfo.InvariantCulture);
         Assert.InRange(duration, 1.6 - 0.08, 1.6 + 0.08);
-        Assert.Contains("audio", Run(ToolPaths.Ffprobe, "-v", "error", "-show_entries", "stream=codec_type", "-of", "csv=p=0", output));
+        Assert.Contains("audio", ToolLinks.Run("ffprobe", "-v", "error", "-show_entries", "stream=codec_type", "-of", "csv=p=0", output));
         // Sequence frames 15-30 were taken out: 0.4-1.0 s of the export is black, the clips around it are not.
         Assert.InRange(Luma(output, 0.6, folder), 0, 20);
         Assert.True(Luma(output, 0.2, folder) > 40 && Luma(output, 1.2, folder) > 40);

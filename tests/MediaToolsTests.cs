@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json;
 
 namespace Zendevan.Tests;
@@ -19,12 +18,7 @@ public sealed class MediaToolsTests : IDisposable
     private string Make(string name, params string[] args)
     {
         var path = Path.Combine(_dir, name);
-        var info = new ProcessStartInfo("/usr/bin/ffmpeg") { RedirectStandardError = true };
-        foreach (var arg in new[] { "-nostdin", "-v", "error", "-y" }.Concat(args).Append(path)) info.ArgumentList.Add(arg);
-        using var process = Process.Start(info)!;
-        var error = process.StandardError.ReadToEnd();
-        process.WaitForExit();
-        Assert.True(process.ExitCode == 0, error);
+        ToolLinks.Run("ffmpeg", [.. new[] { "-nostdin", "-v", "error", "-y" }.Concat(args).Append(path)]);
         return path;
     }
 

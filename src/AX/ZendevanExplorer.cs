@@ -391,9 +391,8 @@ public sealed class ZendevanExplorer : UserControl
             // A clip shorter than a second has no frame at 1 s, so the first frame is tried next.
             foreach (var at in new[] { "1", "0" })
             {
-                using var run = Process.Start(new ProcessStartInfo(ToolPaths.Ffmpeg,
-                    ["-v", "error", "-ss", at, "-i", path, "-frames:v", "1", "-vf", "scale=240:-2", "-f", "image2pipe", "-c:v", "png", "-"])
-                    { RedirectStandardOutput = true, CreateNoWindow = true })!;
+                using var run = ToolPaths.Start("ffmpeg",
+                    ["-v", "error", "-ss", at, "-i", path, "-frames:v", "1", "-vf", "scale=240:-2", "-f", "image2pipe", "-c:v", "png", "-"]);
                 using var stop = token.Register(() => { try { run.Kill(); } catch (InvalidOperationException) { } });
                 var png = new MemoryStream();
                 await run.StandardOutput.BaseStream.CopyToAsync(png, token);

@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.IO;
+using System.Text;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 
@@ -37,11 +39,24 @@ public static class ToolPaths
 {
     public static string Folder => Path.Combine(AppContext.BaseDirectory, "tools");
     public static string Ffmpeg => PathOf("ffmpeg");
-    public static string Ffprobe => PathOf("ffprobe");
 
     public static string PathOf(string tool) => Path.Combine(Folder, OperatingSystem.IsWindows() ? tool + ".exe" : tool);
 
     public static bool IsMissing(string tool) => !File.Exists(PathOf(tool));
+
+    /// <summary>The bundled tool started without a window, its output and errors read as UTF-8; standard input too when asked.</summary>
+    public static Process Start(string tool, IEnumerable<string> args, bool input = false)
+    {
+        if (IsMissing(tool)) throw new BundledToolMissingException(tool, Folder);
+        var info = new ProcessStartInfo(PathOf(tool))
+        {
+            UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = input,
+            RedirectStandardOutput = true, RedirectStandardError = true,
+            StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8,
+        };
+        foreach (var arg in args) info.ArgumentList.Add(arg);
+        return Process.Start(info) ?? throw new IOException(tool + " 를 시작하지 못했습니다");
+    }
 }
 
 /// <summary>A bundled tool is not where the program looks for it.</summary>

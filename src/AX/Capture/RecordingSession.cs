@@ -331,28 +331,11 @@ public sealed class RecordingSession : IDisposable
     /// <summary>Runs a bundled tool to its end: exit code, standard output and the last line of standard error.</summary>
     internal static async Task<(int Code, string Output, string Error)> RunAsync(string tool, IEnumerable<string> args)
     {
-        using var process = Process.Start(Info(tool, args, false))!;
+        using var process = ToolPaths.Start(tool, args);
         var output = process.StandardOutput.ReadToEndAsync();
         var error = process.StandardError.ReadToEndAsync();
         await process.WaitForExitAsync();
         return (process.ExitCode, await output, LastLine(await error) ?? "");
-    }
-
-    private static ProcessStartInfo Info(string tool, IEnumerable<string> args, bool recorder)
-    {
-        if (ToolPaths.IsMissing(tool)) throw new BundledToolMissingException(tool, ToolPaths.Folder);
-        var info = new ProcessStartInfo(ToolPaths.PathOf(tool))
-        {
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            RedirectStandardError = true,
-            RedirectStandardInput = recorder,
-            RedirectStandardOutput = !recorder,
-            StandardErrorEncoding = Encoding.UTF8,
-            StandardOutputEncoding = recorder ? null : Encoding.UTF8,
-        };
-        foreach (var arg in args) info.ArgumentList.Add(arg);
-        return info;
     }
 
     private static string? LastLine(string text) =>
@@ -388,7 +371,7 @@ public sealed class RecordingSession : IDisposable
                 // Fragments written at every keyframe keep the file readable when the program dies.
                 "-flush_packets", "1", "-movflags", "+frag_keyframe+empty_moov+default_base_moof", "-f", "mp4", "-y", path,
             ];
-            var recorder = new Recorder(Process.Start(Info("ffmpeg", args, true))!, codec);
+            var recorder = new Recorder(ToolPaths.Start("ffmpeg", args, input: true), codec);
             recorder._process.ErrorDataReceived += (_, e) => recorder.Read(e.Data);
             recorder._process.BeginErrorReadLine();
             var until = DateTime.UtcNow + TimeSpan.FromSeconds(5);

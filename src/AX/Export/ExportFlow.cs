@@ -97,7 +97,7 @@ public static class ExportFlow
         var clock = Stopwatch.StartNew();
         try
         {
-            var (code, error) = await RunToolAsync(ToolPaths.Ffmpeg, args, line =>
+            var (code, error) = await RunToolAsync("ffmpeg", args, line =>
             {
                 if (line.StartsWith("out_time=") && TimeSpan.TryParse(line[9..], CultureInfo.InvariantCulture, out var done))
                     progress.Report(Math.Clamp(done.TotalSeconds / seconds, 0, 1));
@@ -136,7 +136,7 @@ public static class ExportFlow
         var source = project.Tracks.SelectMany(t => t.Clips).OfType<MediaClip>().FirstOrDefault()?.Source
             ?? throw new IOException("내보낼 클립이 없습니다");
         var size = "";
-        await RunToolAsync(ToolPaths.Ffprobe, ["-v", "error", "-select_streams", "v:0", "-show_entries", "stream=width,height",
+        await RunToolAsync("ffprobe", ["-v", "error", "-select_streams", "v:0", "-show_entries", "stream=width,height",
             "-of", "csv=p=0:s=x", source], line => size = size.Length > 0 ? size : line.Trim(), token);
         return size.Length > 0 ? size : throw new IOException("영상 크기를 읽지 못했습니다 · " + source);
     }
@@ -147,12 +147,7 @@ public static class ExportFlow
     private static async Task<(int Code, string Error)> RunToolAsync(string tool, IEnumerable<string> args, Action<string> line,
         CancellationToken token)
     {
-        var info = new ProcessStartInfo(tool)
-        {
-            RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true,
-        };
-        foreach (var arg in args) info.ArgumentList.Add(arg);
-        using var process = Process.Start(info) ?? throw new IOException(tool);
+        using var process = ToolPaths.Start(tool, args);
         using var stop = token.Register(() => process.Kill(true));
         var error = process.StandardError.ReadToEndAsync();
         while (await process.StandardOutput.ReadLineAsync() is { } text) line(text);
