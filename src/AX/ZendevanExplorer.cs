@@ -15,13 +15,13 @@ namespace AX;
 /// <summary>Lists the recording folder's media as the look says.</summary>
 public sealed class ZendevanExplorer : UserControl
 {
-    private static readonly Brush Text = Frozen(0xE8, 0xE8, 0xE8);
-    private static readonly Brush Muted = Frozen(0x9A, 0x9A, 0x9A);
-    private static readonly Brush Dim = Frozen(0x5A, 0x5A, 0x5A);
-    private static readonly Brush Back = Frozen(0x24, 0x24, 0x24);
-    private static readonly Brush Tile = Frozen(0x2E, 0x2E, 0x2E);
-    private static readonly Brush Line = Frozen(0x14, 0x14, 0x14);
-    private static readonly Brush Accent = Frozen(0xD6, 0x45, 0x45);
+    private static readonly Brush Text = UiLook.Frozen(0xE8, 0xE8, 0xE8);
+    private static readonly Brush Muted = UiLook.Frozen(0x9A, 0x9A, 0x9A);
+    private static readonly Brush Dim = UiLook.Frozen(0x5A, 0x5A, 0x5A);
+    private static readonly Brush Back = UiLook.Frozen(0x24, 0x24, 0x24);
+    private static readonly Brush Tile = UiLook.Frozen(0x2E, 0x2E, 0x2E);
+    private static readonly Brush Line = UiLook.Frozen(0x14, 0x14, 0x14);
+    private static readonly Brush Accent = UiLook.Frozen(0xD6, 0x45, 0x45);
 
     private readonly ListBox _list;
     private readonly TreeView _tree;
@@ -198,13 +198,6 @@ public sealed class ZendevanExplorer : UserControl
     public Func<string, bool>? InUse { get; set; }
     public Func<IReadOnlyList<string>, ContextMenu>? SendMenu { get; set; }
     public Func<string, bool>? RootChangeRequested { get; set; }
-
-    private static SolidColorBrush Frozen(byte r, byte g, byte b)
-    {
-        var brush = new SolidColorBrush(Color.FromRgb(r, g, b));
-        brush.Freeze();
-        return brush;
-    }
 
     private static bool Same(string a, string b) =>
         string.Equals(Path.GetFullPath(a), Path.GetFullPath(b), StringComparison.OrdinalIgnoreCase);

@@ -12,13 +12,13 @@ namespace AX.Settings;
 /// <summary>The settings window: output, shortcuts, recording options and about.</summary>
 public sealed class SettingsWindow : Window
 {
-    private static readonly Brush Back = Frozen(0x1E, 0x1E, 0x1E);
-    private static readonly Brush Side = Frozen(0x25, 0x25, 0x25);
-    private static readonly Brush Field = Frozen(0x2E, 0x2E, 0x2E);
-    private static readonly Brush Text = Frozen(0xE8, 0xE8, 0xE8);
-    private static readonly Brush Muted = Frozen(0x9A, 0x9A, 0x9A);
-    private static readonly Brush Accent = Frozen(0xD6, 0x45, 0x45);
-    private static readonly Brush Warn = Frozen(0xE8, 0xA0, 0x18);
+    private static readonly Brush Back = UiLook.Frozen(0x1E, 0x1E, 0x1E);
+    private static readonly Brush Side = UiLook.Frozen(0x25, 0x25, 0x25);
+    private static readonly Brush Field = UiLook.Frozen(0x2E, 0x2E, 0x2E);
+    private static readonly Brush Text = UiLook.Frozen(0xE8, 0xE8, 0xE8);
+    private static readonly Brush Muted = UiLook.Frozen(0x9A, 0x9A, 0x9A);
+    private static readonly Brush Accent = UiLook.Frozen(0xD6, 0x45, 0x45);
+    private static readonly Brush Warn = UiLook.Frozen(0xE8, 0xA0, 0x18);
 
     // Candidates offered in the pickers; EncodingProfile decides which of them the recorder takes.
     private static readonly int[] FpsChoices = [15, 24, 30, 60, 120, 144];
@@ -326,11 +326,4 @@ public sealed class SettingsWindow : Window
     }
 
     private static T Value<T>(ComboBox box) => (T)((ComboBoxItem)box.SelectedItem).Tag;
-
-    private static SolidColorBrush Frozen(byte r, byte g, byte b)
-    {
-        var brush = new SolidColorBrush(Color.FromRgb(r, g, b));
-        brush.Freeze();
-        return brush;
-    }
 }
