@@ -1146,7 +1146,7 @@ public sealed partial class ZendevanEditor : Window
 			outcome = await ExportFlow.RunAsync(this, request, text => Tell(doing = text), progress, cancel.Token,
 				() => _common?.SetSaveSpeeds(SaveSpeed.Snapshot()));
 			// 디스크에 쓴 프로젝트는 닫을 때 버릴지 묻지 않는다.
-			if (outcome.Output is not null) _exported = edit.Project;
+			if (outcome.Output is not null) _exported = request.Project;
 		}
 		catch (Exception ex) when (ex is not OutOfMemoryException and not StackOverflowException)
 		{

@@ -174,7 +174,8 @@ public sealed class ZendevanExplorer : UserControl
 
     public string Root => _root;
     public int Count => _files.Count;
-    public IReadOnlyList<string> Paths => _files.Select(f => f.FullName).ToList();
+    /// <summary>The listed videos (what the editor can open), in the listed order.</summary>
+    public IReadOnlyList<string> Paths => _files.Where(f => MediaFolders.IsVideo(f.Name)).Select(f => f.FullName).ToList();
     public IReadOnlyList<string> SelectedPaths => _list.SelectedItems.Cast<ListBoxItem>().Select(i => (string)i.Tag).ToList();
     public event EventHandler? SelectionChanged;
     public event EventHandler<string>? OpenRequested;
@@ -518,15 +519,18 @@ public sealed class ZendevanExplorer : UserControl
     private bool MayChange(string[] paths)
     {
         if (Quiet()) { Tell("녹화 중에는 파일을 지우거나 옮기지 않습니다 · 녹화가 끝난 뒤에"); return false; }
+        // A thumbnail being made may hold the file open.
+        CancelThumbs();
         return paths.All(p => BeforeFileChange?.Invoke(p) != false);
     }
 
     private void Delete(string[] paths)
     {
-        if (!MayChange(paths)
-            || !AxMessage.Confirm(Window.GetWindow(this), "지울까요?",
+        // Asked first: letting go of the open clip must wait until the person has said yes.
+        if (!AxMessage.Confirm(Window.GetWindow(this), "지울까요?",
                 paths.Length == 1 ? Path.GetFileName(paths[0]) : $"파일 {paths.Length}개",
-                "지우기", "취소", AxMessageIcon.Warning, true, "휴지통으로 보냅니다")) return;
+                "지우기", "취소", AxMessageIcon.Warning, true, "휴지통으로 보냅니다")
+            || !MayChange(paths)) return;
         foreach (var path in paths)
         {
             try { FileSystem.DeleteFile(path, UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin); }

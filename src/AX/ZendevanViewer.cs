@@ -145,7 +145,8 @@ public sealed class ZendevanViewer : Border
         _shown = clip;
         if (clip is null) { _media.Pause(); return; }
         if (_source != clip.Source) _media.Source = new Uri(_source = clip.Source);
-        _media.Position = TimeSpan.FromSeconds(Rate.ToSeconds(clip.In + _position - clip.Start));
+        // At the very end the clip's last frame is shown, not the first one cut away after it.
+        _media.Position = TimeSpan.FromSeconds(Rate.ToSeconds(clip.In + Math.Min(_position, clip.End - 1) - clip.Start));
         if (_playing) _media.Play(); else _media.Pause();
     }
 
