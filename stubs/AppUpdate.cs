@@ -10,8 +10,9 @@ public static class AppUpdate
 
     public static void CheckInBackground(string name, bool holdMark)
     {
-        // Noted once a process; a recording run checks again after each save.
-        if (Interlocked.Exchange(ref _noted, 1) == 0) CrashGuard.Note("update", $"{name} · no update server");
+        // Noted once a process (a recording run checks again after each save); a trace line, not
+        // the crash log, which ProblemReporter reads as problems.
+        if (Interlocked.Exchange(ref _noted, 1) == 0) System.Diagnostics.Trace.WriteLine($"update · {name} · no update server");
     }
 
     /// <summary>Applies the update a check downloaded.</summary>

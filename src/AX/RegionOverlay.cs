@@ -344,7 +344,9 @@ public sealed class RegionOverlay : Window
         var popup = new Popup { PlacementTarget = _preset, Placement = PlacementMode.Bottom, StaysOpen = false };
         var add = UiLook.Button("추가", "이 화질을 목록에 더하고 고릅니다", () =>
         {
-            if (!int.TryParse(fps.Text, out var f) || !int.TryParse(mbps.Text, out var m) || !EncodingProfile.IsFps(f) || m <= 0)
+            // The same rule the saved list keeps: a known rate and 1 to 250 Mbps.
+            if (!int.TryParse(fps.Text, out var f) || !int.TryParse(mbps.Text, out var m)
+                || !EncodingProfile.TryReadUserPreset(EncodingProfile.UserPreset(f, m).Id, out _, out _))
             {
                 SetStatus("알맞은 fps 와 Mbps 를 적어 주세요");
                 return;

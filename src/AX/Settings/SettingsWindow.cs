@@ -162,9 +162,8 @@ public sealed class SettingsWindow : Window
         var key = e.Key switch { Key.System => e.SystemKey, Key.ImeProcessed => e.ImeProcessedKey, var k => k };
         if (key is Key.LeftCtrl or Key.RightCtrl or Key.LeftShift or Key.RightShift or Key.LeftAlt or Key.RightAlt or Key.LWin or Key.RWin)
             return null;
-        var mods = Keyboard.Modifiers;
-        return (mods.HasFlag(ModifierKeys.Control) ? "Ctrl+" : "") + (mods.HasFlag(ModifierKeys.Shift) ? "Shift+" : "") +
-            (mods.HasFlag(ModifierKeys.Alt) ? "Alt+" : "") + (mods.HasFlag(ModifierKeys.Windows) ? "Win+" : "") + key;
+        // WPF's modifier flags are the Win32 ones ShortcutKey holds, so its text reads back with TryParse.
+        return new ShortcutKey((int)Keyboard.Modifiers, KeyInterop.VirtualKeyFromKey(key)).ToString();
     }
 
     private FrameworkElement ModelPage()
