@@ -15,13 +15,13 @@ namespace AX;
 /// <summary>Lists the recording folder's media as the look says.</summary>
 public sealed class ZendevanExplorer : UserControl
 {
-    private static readonly Brush Text = UiLook.Frozen(0xE8, 0xE8, 0xE8);
-    private static readonly Brush Muted = UiLook.Frozen(0x9A, 0x9A, 0x9A);
+    private static readonly Brush Text = UiLook.Text;
+    private static readonly Brush Muted = UiLook.Muted;
     private static readonly Brush Dim = UiLook.Frozen(0x5A, 0x5A, 0x5A);
     private static readonly Brush Back = UiLook.Frozen(0x24, 0x24, 0x24);
-    private static readonly Brush Tile = UiLook.Frozen(0x2E, 0x2E, 0x2E);
-    private static readonly Brush Line = UiLook.Frozen(0x14, 0x14, 0x14);
-    private static readonly Brush Accent = UiLook.Frozen(0xD6, 0x45, 0x45);
+    private static readonly Brush Tile = UiLook.Header;
+    private static readonly Brush Line = UiLook.Line;
+    private static readonly Brush Accent = UiLook.Red;
 
     private readonly ListBox _list;
     private readonly TreeView _tree;

@@ -12,13 +12,13 @@ namespace AX.Settings;
 /// <summary>The settings window: output, shortcuts, recording options and about.</summary>
 public sealed class SettingsWindow : Window
 {
-    private static readonly Brush Back = UiLook.Frozen(0x1E, 0x1E, 0x1E);
-    private static readonly Brush Side = UiLook.Frozen(0x25, 0x25, 0x25);
-    private static readonly Brush Field = UiLook.Frozen(0x2E, 0x2E, 0x2E);
-    private static readonly Brush Text = UiLook.Frozen(0xE8, 0xE8, 0xE8);
-    private static readonly Brush Muted = UiLook.Frozen(0x9A, 0x9A, 0x9A);
-    private static readonly Brush Accent = UiLook.Frozen(0xD6, 0x45, 0x45);
-    private static readonly Brush Warn = UiLook.Frozen(0xE8, 0xA0, 0x18);
+    private static readonly Brush Back = UiLook.Back;
+    private static readonly Brush Side = UiLook.Bar;
+    private static readonly Brush Field = UiLook.Header;
+    private static readonly Brush Text = UiLook.Text;
+    private static readonly Brush Muted = UiLook.Muted;
+    private static readonly Brush Accent = UiLook.Red;
+    private static readonly Brush Warn = UiLook.Orange;
 
     // Candidates offered in the pickers; EncodingProfile decides which of them the recorder takes.
     private static readonly int[] FpsChoices = [15, 24, 30, 60, 120, 144];
