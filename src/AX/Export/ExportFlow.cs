@@ -59,9 +59,12 @@ public static class ExportFlow
     {
         var codec = request.VideoCodec ?? "libx264";
         var rate = request.Project.Sequence.FrameRate;
+        // The exact rate: a rounded one (29.97003) never meets the trims' frame counts and the run never ends.
+        var fps = rate.Fps.ToString("R", CultureInfo.InvariantCulture);
         var seconds = rate.ToSeconds(request.To - request.From);
         status(SaveSpeed.TimeLeft(codec, seconds) is { } left ? $"내보내는 중 · 약 {left} 남음 ·" : "내보내는 중…");
         var size = request.Width is { } w && request.Height is { } h ? $"{w}x{h}" : await SizeAsync(request.Project, token);
+        if (token.IsCancellationRequested) return new(null, "내보내기를 멈췄습니다");
         var temp = Path.ChangeExtension(request.Output, ".part" + Path.GetExtension(request.Output));
         var args = new List<string> { "-hide_banner", "-v", "error", "-nostats", "-progress", "pipe:1", "-y" };
         var graph = new StringBuilder();
@@ -81,8 +84,8 @@ public static class ExportFlow
                 // Every piece is padded, then cut to its exact length, so the tracks stay in step.
                 graph.Append((video, clip) switch
                 {
-                    (true, null) => $"color=c=black:s={size}:r={Num(rate.Fps)}",
-                    (true, _) => $"[{inputs++}:v]setpts=PTS-STARTPTS,fps={Num(rate.Fps)},scale={size.Replace('x', ':')},setsar=1,tpad=stop=-1:stop_mode=clone",
+                    (true, null) => $"color=c=black:s={size}:r={fps}",
+                    (true, _) => $"[{inputs++}:v]setpts=PTS-STARTPTS,fps={fps},scale={size.Replace('x', ':')},setsar=1,tpad=stop=-1:stop_mode=clone",
                     (false, null) => "anullsrc=r=48000:cl=stereo",
                     (false, _) => $"[{inputs++}:a]asetpts=PTS-STARTPTS,aformat=sample_rates=48000:channel_layouts=stereo,apad",
                 }).Append(video ? $",trim=end_frame={frames}[v{k}];" : $",atrim=duration={Num(rate.ToSeconds(frames))}[a{k}];");
@@ -130,7 +133,7 @@ public static class ExportFlow
         if (to > at) yield return (null, 0, to - at);
     }
 
-    /// <summary>The picture size ("WxH") of the first source in the project, by the bundled ffprobe.</summary>
+    /// <summary>The picture size ("WxH") of the first source in the project, by the bundled ffprobe; "" after a cancel.</summary>
     private static async Task<string> SizeAsync(Project project, CancellationToken token)
     {
         var source = project.Tracks.SelectMany(t => t.Clips).OfType<MediaClip>().FirstOrDefault()?.Source
@@ -138,7 +141,7 @@ public static class ExportFlow
         var size = "";
         await RunToolAsync("ffprobe", ["-v", "error", "-select_streams", "v:0", "-show_entries", "stream=width,height",
             "-of", "csv=p=0:s=x", source], line => size = size.Length > 0 ? size : line.Trim(), token);
-        return size.Length > 0 ? size : throw new IOException("영상 크기를 읽지 못했습니다 · " + source);
+        return size.Length > 0 || token.IsCancellationRequested ? size : throw new IOException("영상 크기를 읽지 못했습니다 · " + source);
     }
 
     private static string Num(double value) => value.ToString("0.######", CultureInfo.InvariantCulture);
