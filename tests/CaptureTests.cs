@@ -63,8 +63,12 @@ public class CaptureTests
     {
         ToolLinks.Ensure();
         var dir = TempDir();
+        // A stray file that only looks like a work file is not a recording to recover.
+        File.WriteAllText(Path.Combine(dir, "talk.rec.wav"), "");
         Assert.False(RecordingSession.HasOrphans(dir));
         await Video(Path.Combine(dir, "a.rec.mp4"), 1);
+        // A crash right at the start of a's second segment left it empty.
+        File.WriteAllText(Path.Combine(dir, "a.rec2.mp4"), "");
         // A work file ffprobe cannot read.
         await File.WriteAllBytesAsync(Path.Combine(dir, "b.rec.mp4"), new byte[] { 0, 0, 0, 8, (byte)'f', (byte)'r', (byte)'e', (byte)'e', 1, 2, 3 });
         Assert.True(RecordingSession.HasOrphans(dir));
@@ -74,8 +78,9 @@ public class CaptureTests
 
         Assert.Equal([Path.Combine(dir, "a.mp4")], recovered);
         Assert.True((await Probe(recovered[0])).GetProperty("streams").GetArrayLength() == 1);
-        Assert.Contains("b", Assert.Single(problems));
-        Assert.Equal(["a.mp4", "b.rec.mp4"], Directory.GetFiles(dir).Select(Path.GetFileName).Order());
+        Assert.Contains(problems, p => p.StartsWith("a.rec2.mp4"));
+        Assert.Contains(problems, p => p.StartsWith("b 를 되살리지"));
+        Assert.Equal(["a.mp4", "b.rec.mp4", "talk.rec.wav"], Directory.GetFiles(dir).Select(Path.GetFileName).Order());
     }
 
     [Fact]

@@ -13,7 +13,7 @@ public static class WorkFiles
     /// "name.rec.mp4" (the first segment), "name.rec2.mp4" and on (later segments) and their audio,
     /// "name.rec.sys.wav" and "name.rec.mic.wav" (likewise numbered).
     /// </summary>
-    private static readonly Regex Pattern = new(@"\.rec\d*(\.(sys|mic))?\.(mp4|wav)$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+    internal static readonly Regex Pattern = new(@"^(?<stem>.+?)\.rec(?<n>\d*)(?:\.mp4|\.(?<kind>sys|mic)\.wav)$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
     public static bool IsWorkFile(string name) => Pattern.IsMatch(name);
 }

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -16,11 +17,11 @@ namespace AX.Capture;
 /// "name.rec.mic.wav" beside it. FinishAsync joins them into "name.mp4". This backend cannot move,
 /// pause or bridge a running capture; those members say so and the director reopens instead.
 /// </summary>
-public sealed class RecordingSession : IDisposable
+public sealed partial class RecordingSession : IDisposable
 {
     /// <summary>The options a recovered recording is joined with, since its own are not known.</summary>
     private static readonly RecordingOptions Defaults = new(60, "h264_nvenc", true, false, 1, 1, "60h", 60, 0, false, "", "", 48000, 2, 192);
-    private static readonly Regex Part = new(@"^(?<stem>.+?)\.rec(?<n>\d*)(?:\.mp4|\.(?<kind>sys|mic)\.wav)$", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+    private static readonly Regex Part = WorkFiles.Pattern;
     private static readonly Regex EncoderFault = new("encoder|nvenc", RegexOptions.IgnoreCase);
     private static readonly Regex DiskFault = new("No space|Permission denied", RegexOptions.IgnoreCase);
     private static readonly Regex CaptureFault = new(@"\[gdigrab @[^\]]*\] *(Failed|Could)", RegexOptions.IgnoreCase);
@@ -128,7 +129,15 @@ public sealed class RecordingSession : IDisposable
         return recovered;
     }
 
-    public static long FreeSpace(string directory) => new DriveInfo(Path.GetPathRoot(Path.GetFullPath(directory))!).AvailableFreeSpace;
+    /// <summary>Free bytes for the folder; Windows is asked for the folder itself, so a network share answers too.</summary>
+    public static long FreeSpace(string directory) => !OperatingSystem.IsWindows()
+        ? new DriveInfo(Path.GetPathRoot(Path.GetFullPath(directory))!).AvailableFreeSpace
+        : GetDiskFreeSpaceEx(Path.GetFullPath(directory).TrimEnd('\\') + '\\', out var free, out _, out _) ? (long)free
+        : throw new IOException("남은 공간을 읽지 못했습니다 · " + directory);
+
+    [LibraryImport("kernel32.dll", EntryPoint = "GetDiskFreeSpaceExW", StringMarshalling = StringMarshalling.Utf16)]
+    [return: MarshalAs(UnmanagedType.Bool)]
+    private static partial bool GetDiskFreeSpaceEx(string directory, out ulong free, out ulong total, out ulong totalFree);
 
     public void Dispose()
     {
@@ -145,7 +154,7 @@ public sealed class RecordingSession : IDisposable
         var index = _segments + 1;
         var path = WorkPath(index, "");
         var video = Recorder.Start(region, options, _fallback is null ? options.Codec : EncodingProfile.SoftwareCodec, path);
-        if (video.Exited && video.Codec != EncodingProfile.SoftwareCodec && EncoderFault.IsMatch(video.LastLine ?? ""))
+        if (video.Exited && video.Codec != EncodingProfile.SoftwareCodec && video.EncoderFailed)
         {
             video.Dispose();
             _fallback = "NVENC를 열지 못함";
@@ -230,7 +239,12 @@ public sealed class RecordingSession : IDisposable
         foreach (var segment in files.GroupBy(f => f.Segment).OrderBy(g => g.Key))
         {
             if (segment.FirstOrDefault(f => f.Kind.Length == 0).Path is not { } video) continue;
-            var probe = await ProbeAsync(video) ?? throw new IOException($"{Path.GetFileName(video)} 를 읽지 못했습니다");
+            // A segment that can't be read (a crash at its start) is left out; only none at all fails.
+            if (await ProbeAsync(video) is not { } probe)
+            {
+                warnings.Add($"{Path.GetFileName(video)} 를 읽지 못해 그 장면을 뺐습니다");
+                continue;
+            }
             // A segment that ended before its first frame holds nothing.
             if (probe.Duration <= 0) continue;
             copy &= shape is null || shape == probe.Shape;
@@ -352,6 +366,8 @@ public sealed class RecordingSession : IDisposable
         /// <summary>When ffmpeg was launched (Stopwatch ticks): the audio's clock starts there too.</summary>
         public long StartedAt { get; } = Stopwatch.GetTimestamp();
         public string? LastLine { get; private set; }
+        /// <summary>An encoder fault on any line: newer ffmpeg ends such a run with other lines.</summary>
+        public bool EncoderFailed { get; private set; }
         public bool Lost { get; private set; }
         public bool Stopped { get; private set; }
         public bool Exited => _process.HasExited;
@@ -386,6 +402,7 @@ public sealed class RecordingSession : IDisposable
         {
             if (string.IsNullOrWhiteSpace(line)) return;
             LastLine = line.Trim();
+            if (EncoderFault.IsMatch(line)) EncoderFailed = true;
             if (CaptureFault.IsMatch(line)) Lost = true;
         }
 
