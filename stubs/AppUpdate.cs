@@ -6,14 +6,9 @@ namespace AX;
 /// </summary>
 public static class AppUpdate
 {
-    private static int _noted;
-
-    public static void CheckInBackground(string name, bool holdMark)
-    {
-        // Noted once a process (a recording run checks again after each save); a trace line, not
-        // the crash log, which ProblemReporter reads as problems.
-        if (Interlocked.Exchange(ref _noted, 1) == 0) System.Diagnostics.Trace.WriteLine($"update · {name} · no update server");
-    }
+    public static void CheckInBackground(string name, bool holdMark) =>
+        // A trace line, not the crash log, which ProblemReporter reads as problems.
+        System.Diagnostics.Trace.WriteLine($"update · {name} · no update server");
 
     /// <summary>Applies the update a check downloaded.</summary>
     public static void ApplyOnExit()

@@ -34,9 +34,10 @@ public class SuiteTests
     [Fact]
     public void SplitKeepsOnlyWhatTheToolAccepts()
     {
-        var split = ToolSend.Split("capture", ["a.PNG", "b.mp4", "c.jpg", "d"]);
-        Assert.Equal(["a.PNG", "c.jpg"], split.Accepted);
-        Assert.Equal(["b.mp4", "d"], split.Rejected);
-        Assert.Empty(ToolSend.Split("nothing-such", ["a.png"]).Accepted);
+        // A clip goes to the suite's clip editor; this tool takes nothing sent.
+        var split = ToolSend.Split("axe", ["a.MP4", "b.png", "c.mkv", "d"]);
+        Assert.Equal(["a.MP4", "c.mkv"], split.Accepted);
+        Assert.Equal(["b.png", "d"], split.Rejected);
+        Assert.Empty(ToolSend.Split("zendevan", ["a.mp4"]).Accepted);
     }
 }

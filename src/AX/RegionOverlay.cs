@@ -335,7 +335,7 @@ public sealed class RegionOverlay : Window
         ShowPreset();
     }
 
-    /// <summary>A small fps / Mbps form under the picker; the new preset joins the user's list and is chosen.</summary>
+    /// <summary>A small fps / Mbps form under the picker; the new preset heads the user's list (the cap drops the last) and is chosen.</summary>
     private void AskCustom()
     {
         var saved = _host.SavedRecording ?? Defaults;
@@ -352,7 +352,7 @@ public sealed class RegionOverlay : Window
                 return;
             }
             var preset = EncodingProfile.UserPreset(f, m);
-            if (_host.UserPresets.All(p => p.Id != preset.Id)) _host.SaveUserPresets([.. _host.UserPresets, preset]);
+            if (_host.UserPresets.All(p => p.Id != preset.Id)) _host.SaveUserPresets([preset, .. _host.UserPresets]);
             Choose(preset);
             popup.IsOpen = false;
         });

@@ -11,8 +11,9 @@ public static class ToolTable
 {
     public static IReadOnlyList<ToolInfo> All { get; } =
     [
-        new("zendevan", "ZENDEVAN", MediaFolders.VideoEndings),
+        new("zendevan", "ZENDEVAN", null),
         new("capture", "CAPTURE", [".png", ".jpg", ".jpeg", ".bmp", ".gif"]),
+        new("axe", "AXE", MediaFolders.VideoEndings),
     ];
 
     public static ToolInfo? Find(string id) =>

@@ -30,7 +30,9 @@ public abstract class CommonSettingsHost(CommonSettings common, Func<HotkeyRelay
 
     /// <summary>
     /// Merges the given keys into the saved ones; a key equal to its default is not kept, so a
-    /// later change of the default reaches it.
+    /// later change of the default reaches it. Keys that are saved but could not be registered
+    /// (another program holds them) end it with an ArgumentException naming them, which the
+    /// settings window tells in its status and through Notify in place of "saved".
     /// </summary>
     public void SaveShortcuts(IReadOnlyDictionary<string, string> shortcuts)
     {
@@ -41,6 +43,7 @@ public abstract class CommonSettingsHost(CommonSettings common, Func<HotkeyRelay
         Common.SetShortcuts(all);
         Relay?.Reload();
         ShortcutsSaved?.Invoke(this, EventArgs.Empty);
+        if (Relay?.Refused is [_, ..] refused) throw new ArgumentException("단축키를 저장했지만 등록하지 못했습니다 · " + string.Join(" · ", refused));
     }
 
     public void Notify(string text) => notify(text);

@@ -159,7 +159,7 @@ public sealed class SettingsWindow : Window
     /// <summary>The pressed key as "Ctrl+Shift+R"; null while only modifiers are down.</summary>
     private static string? KeyText(KeyEventArgs e)
     {
-        var key = e.Key switch { Key.System => e.SystemKey, Key.ImeProcessed => e.ImeProcessedKey, var k => k };
+        var key = e.Pressed();
         if (key is Key.LeftCtrl or Key.RightCtrl or Key.LeftShift or Key.RightShift or Key.LeftAlt or Key.RightAlt or Key.LWin or Key.RWin)
             return null;
         // WPF's modifier flags are the Win32 ones ShortcutKey holds, so its text reads back with TryParse.
