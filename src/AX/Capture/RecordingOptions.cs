@@ -33,8 +33,9 @@ public static class EncodingProfile
     /// <summary>The encoder every machine has; the fallback when NVENC will not open.</summary>
     public const string SoftwareCodec = "libx264";
 
-    private static readonly int[] Rates = [15, 24, 25, 30, 50, 60];
-    private static readonly int[] AudioKbps = [96, 128, 160, 192, 256, 320];
+    public static IReadOnlyList<int> Rates { get; } = [15, 24, 25, 30, 50, 60];
+    public static IReadOnlyList<string> Codecs { get; } = ["h264_nvenc", SoftwareCodec];
+    public static IReadOnlyList<int> AudioKbps { get; } = [96, 128, 160, 192, 256, 320];
     private static readonly Regex UserId = new(@"^u(\d{1,3})-(\d{1,3})$", RegexOptions.CultureInvariant);
 
     public static IReadOnlyList<QualityPreset> Presets { get; } =
@@ -63,7 +64,7 @@ public static class EncodingProfile
 
     public static bool IsFps(int fps) => Rates.Contains(fps);
 
-    public static bool IsCodec(string? codec) => codec is "h264_nvenc" or SoftwareCodec;
+    public static bool IsCodec(string? codec) => Codecs.Contains(codec ?? "");
 
     public static bool IsValidAudio(int sampleRate, int channels, int kbps) =>
         sampleRate is 44100 or 48000 && channels is 1 or 2 && AudioKbps.Contains(kbps);

@@ -2,10 +2,9 @@ using System.IO;
 
 namespace AX.Editing;
 
-/// <summary>A project before and after one change.</summary>
-public sealed class ProjectChange(Project before, Project after) : EventArgs
+/// <summary>The project after one change.</summary>
+public sealed class ProjectChange(Project after) : EventArgs
 {
-    public Project Before { get; } = before;
     public Project After { get; } = after;
 }
 
@@ -76,8 +75,7 @@ public sealed class EditSession
 
     private void Set(Project project)
     {
-        var before = Project;
         Project = project;
-        Changed?.Invoke(this, new ProjectChange(before, project));
+        Changed?.Invoke(this, new ProjectChange(project));
     }
 }

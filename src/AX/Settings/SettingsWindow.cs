@@ -20,11 +20,6 @@ public sealed class SettingsWindow : Window
     private static readonly Brush Accent = UiLook.Red;
     private static readonly Brush Warn = UiLook.Orange;
 
-    // Candidates offered in the pickers; EncodingProfile decides which of them the recorder takes.
-    private static readonly int[] FpsChoices = [15, 24, 30, 60, 120, 144];
-    private static readonly string[] CodecChoices = ["h264_nvenc", "hevc_nvenc", "av1_nvenc", "libx264"];
-    private static readonly int[] KbpsChoices = [96, 128, 160, 192, 256, 320];
-
     private readonly CommonSettingsHost _host;
     private readonly Dictionary<SettingsPage, FrameworkElement> _pages = [];
     private readonly Dictionary<SettingsPage, Button> _tabs = [];
@@ -170,7 +165,7 @@ public sealed class SettingsWindow : Window
     {
         var saved = _host.SavedRecording;
         var preset = Combo(EncodingProfile.Presets.Select(p => ((object)p.Id, p.ToString())).Append(("custom", "직접 설정")), saved.Preset);
-        var fps = Combo(FpsChoices.Where(EncodingProfile.IsFps).Select(f => ((object)f, $"{f} fps")), saved.Fps);
+        var fps = Combo(EncodingProfile.Rates.Select(f => ((object)f, $"{f} fps")), saved.Fps);
         var mbps = Box(saved.ReferenceMbps.ToString());
         // A named preset fixes fps and Mbps; only "custom" lets them be edited.
         void Follow()
@@ -183,7 +178,7 @@ public sealed class SettingsWindow : Window
         }
         preset.SelectionChanged += (_, _) => Follow();
         Follow();
-        var codec = Combo(CodecChoices.Where(EncodingProfile.IsCodec).Select(c => ((object)c, c)), saved.Codec);
+        var codec = Combo(EncodingProfile.Codecs.Select(c => ((object)c, c)), saved.Codec);
         var system = Check("시스템 소리", saved.SystemAudio);
         var systemDevice = Combo(Devices(DataFlow.Render), saved.SystemDevice);
         var systemVolume = Volume(saved.SystemVolume);
@@ -192,7 +187,7 @@ public sealed class SettingsWindow : Window
         var micVolume = Volume(saved.MicVolume);
         var rate = Combo([(44100, "44.1 kHz"), (48000, "48 kHz")], saved.SampleRate);
         var channels = Combo([(1, "모노"), (2, "스테레오")], saved.Channels);
-        var kbps = Combo(KbpsChoices.Select(k => ((object)k, $"{k} kbps")), saved.AudioKbps);
+        var kbps = Combo(EncodingProfile.AudioKbps.Select(k => ((object)k, $"{k} kbps")), saved.AudioKbps);
         var cursor = Check("마우스 커서 녹화", _host.CaptureCursor);
 
         var save = Btn("저장", () =>

@@ -9,16 +9,9 @@ namespace AX.Shot;
 /// <summary>A dimmed topmost window over the virtual screen on which the user drags a region.</summary>
 internal static class RegionPicker
 {
-    private static readonly Brush Dim = Frozen(0x60, 0, 0, 0);
-    private static readonly Brush Accent = Frozen(0xFF, 0xD6, 0x45, 0x45);
-    private static readonly Brush Inside = Frozen(0x20, 0xFF, 0xFF, 0xFF);
-
-    private static SolidColorBrush Frozen(byte a, byte r, byte g, byte b)
-    {
-        var brush = new SolidColorBrush(Color.FromArgb(a, r, g, b));
-        brush.Freeze();
-        return brush;
-    }
+    private static readonly Brush Dim = UiLook.Frozen(0x60, 0, 0, 0);
+    private static readonly Brush Accent = UiLook.Frozen(0xFF, 0xD6, 0x45, 0x45);
+    private static readonly Brush Inside = UiLook.Frozen(0x20, 0xFF, 0xFF, 0xFF);
 
     /// <summary>The dragged region in device pixels of the screen; null when Esc or the window closes first.</summary>
     public static Task<Rect?> PickAsync()

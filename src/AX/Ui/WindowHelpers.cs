@@ -132,21 +132,13 @@ internal static class UiLook
     public static readonly Brush Orange = Frozen(0xE8, 0xA0, 0x18);
     public static readonly Brush OnTab = Frozen(0x26, 0xFF, 0xFF, 0xFF);
 
-    /// <summary>A flat rounded button; the hover tint goes on the border so a set Background still shows.</summary>
-    public static readonly ControlTemplate Flat = (ControlTemplate)System.Windows.Markup.XamlReader.Parse(
-        "<ControlTemplate xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' xmlns:x='http://schemas.microsoft.com/winfx/2006/xaml' TargetType='Button'>" +
-        "<Border x:Name='b' Background='{TemplateBinding Background}' CornerRadius='5' Padding='{TemplateBinding Padding}'>" +
-        "<ContentPresenter VerticalAlignment='Center' HorizontalAlignment='Center'/></Border>" +
-        "<ControlTemplate.Triggers><Trigger Property='IsMouseOver' Value='True'><Setter TargetName='b' Property='Background' Value='#1FFFFFFF'/></Trigger>" +
-        "<Trigger Property='IsEnabled' Value='False'><Setter Property='Opacity' Value='0.4'/></Trigger></ControlTemplate.Triggers></ControlTemplate>");
-
     public static object? Find(string key) => Application.Current?.TryFindResource(key);
 
     public static Button Button(object content, string tip, Action? click)
     {
         var button = new Button
         {
-            Template = Flat, Content = content, ToolTip = tip, Focusable = false, Height = 26,
+            Template = Find("FlatButton") as ControlTemplate, Content = content, ToolTip = tip, Focusable = false, Height = 26,
             Padding = new Thickness(10, 0, 10, 0), Foreground = Text, Background = Brushes.Transparent,
             Cursor = Cursors.Hand, VerticalAlignment = VerticalAlignment.Center,
         };
