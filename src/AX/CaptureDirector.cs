@@ -211,11 +211,8 @@ public sealed class CaptureDirector : IRegionOverlayHost
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
         {
-            if (ex is BundledToolMissingException or System.ComponentModel.Win32Exception)
-            {
-                CrashGuard.Log("recover", ex);
-                Tell($"끝맺지 못한 녹화를 되살리지 못했습니다 · {ex.Message}");
-            }
+            CrashGuard.Log("recover", ex);
+            Tell($"끝맺지 못한 녹화를 되살리지 못했습니다 · {ex.Message}");
             return [];
         }
     }

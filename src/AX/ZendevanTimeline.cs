@@ -269,9 +269,9 @@ public sealed class ZendevanTimeline : FrameworkElement
 		// The 4 DIP margin on the right moves the view slightly before the playhead reaches the
 		// very edge.
 		if (x >= HeadWidth && x <= ActualWidth - 4) return;
-		// When the playhead runs past the right edge, it is placed 10% into the lanes so playback
-		// continues forward; in every other case it is placed in the middle.
-		_offset = _playhead - (x > ActualWidth ? 0.1 : 0.5) * Lanes / _scale;
+		// When the playhead runs into that right margin or past it, it is placed 10% into the lanes
+		// so playback continues forward; in every other case it is placed in the middle.
+		_offset = _playhead - (x > ActualWidth - 4 ? 0.1 : 0.5) * Lanes / _scale;
 		ClampOffset();
 	}
 
