@@ -295,8 +295,8 @@ public sealed partial class ZendevanEditor : Window
 			_viewer.Seek(frame);
 		};
 		_timeline.PickChanged += (_, _) => UpdateButtons();
-		_timeline.MoveRequested += (_, move) => MoveClips(move.Item1, move.Item2);
-		_timeline.TrimRequested += (_, trim) => TrimClip(trim.Item1, trim.Item2, trim.Item3);
+		_timeline.MoveRequested += (_, move) => MoveClips(move.ClipIds, move.Frames);
+		_timeline.TrimRequested += (_, trim) => TrimClip(trim.ClipId, trim.Edge, trim.To);
 		_timeline.ViewChanged += (_, _) => SyncTimelineBar();
 		// 오른쪽 단추를 떼면 그 자리의 클립을 고르고 메뉴를 띄운다
 		_timeline.MouseRightButtonUp += (_, e) =>
@@ -328,12 +328,12 @@ public sealed partial class ZendevanEditor : Window
 		// 타임라인 위아래 선
 		timelinePane.Children.Add(new Border { BorderBrush = Line, BorderThickness = new Thickness(0, 1, 0, 1), Child = _timeline });
 
-		var right2 = new Grid();
-		right2.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star), MinHeight = 200 });
-		right2.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+		var editArea = new Grid();
+		editArea.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star), MinHeight = 200 });
+		editArea.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 		Grid.SetRow(timelinePane, 1);
-		right2.Children.Add(video);
-		right2.Children.Add(timelinePane);
+		editArea.Children.Add(video);
+		editArea.Children.Add(timelinePane);
 
 		_explorerColumn = new ColumnDefinition { Width = new GridLength(_explorer.Look.PanelWidth), MinWidth = 40 };
 		_pane.ColumnDefinitions.Add(_explorerColumn);
@@ -347,17 +347,17 @@ public sealed partial class ZendevanEditor : Window
 			if (!_explorer.IsFolded) _explorer.SetPanelWidth(_explorerColumn.ActualWidth);
 		};
 		Grid.SetColumn(splitter, 1);
-		Grid.SetColumn(right2, 2);
+		Grid.SetColumn(editArea, 2);
 		_pane.Children.Add(_explorer);
 		_pane.Children.Add(splitter);
-		_pane.Children.Add(right2);
+		_pane.Children.Add(editArea);
 		// 빈 자리에서도 받는다 — 누르면 키보드가 바로 이 칸으로 간다
 		_pane.Background = Brushes.Transparent;
-		right2.PreviewMouseDown += (_, _) => FocusPane();
+		editArea.PreviewMouseDown += (_, _) => FocusPane();
 		// 영상 한 개를 여기로 끌어 열 수 있다
-		right2.AllowDrop = true;
-		right2.DragOver += OnOpenDragOver;
-		right2.Drop += OnOpenDrop;
+		editArea.AllowDrop = true;
+		editArea.DragOver += OnOpenDragOver;
+		editArea.Drop += OnOpenDrop;
 
 		Content = _pane;
 		FitExplorerColumn(_explorer.IsFolded);
@@ -738,7 +738,7 @@ public sealed partial class ZendevanEditor : Window
 			{
 				// 반복 구간은 영상 길이 안으로 자른다.
 				var vmax = _viewer.Length;
-				return (Math.Min(loop.Item1, vmax), Math.Min(loop.Item2, vmax));
+				return (Math.Min(loop.Start, vmax), Math.Min(loop.End, vmax));
 			}
 			// With neither In nor Out set the whole video plays; with either one set, MarkedRange
 			// decides the missing end.
@@ -784,7 +784,7 @@ public sealed partial class ZendevanEditor : Window
 		var frame = _viewer.Position;
 		// The existing loop end is kept only if it lies after the new start; otherwise the end is
 		// cleared so the range never runs backwards.
-		if (!Run(new SetLoopRange(frame, _edit.Project.Marks.LoopOut is { } out_ && out_ > frame ? out_ : null)))
+		if (!Run(new SetLoopRange(frame, _edit.Project.Marks.LoopOut is { } loopOut && loopOut > frame ? loopOut : null)))
 			return false;
 		Tell($"반복 구간 시작 {Clock(frame)} · 끝 {KeyText("edit.selectionEnd")} · {LoopHint()}");
 		if (SelectionLoop) Replay();
@@ -798,7 +798,7 @@ public sealed partial class ZendevanEditor : Window
 			return false;
 		var frame = _viewer.Position;
 		// The existing loop start is kept only if it lies before the new end.
-		if (!Run(new SetLoopRange(_edit.Project.Marks.LoopIn is { } in_ && in_ < frame ? in_ : null, frame)))
+		if (!Run(new SetLoopRange(_edit.Project.Marks.LoopIn is { } loopIn && loopIn < frame ? loopIn : null, frame)))
 			return false;
 		Tell($"반복 구간 끝 {Clock(frame)} · {LoopHint()}");
 		if (SelectionLoop) Replay();
@@ -833,8 +833,8 @@ public sealed partial class ZendevanEditor : Window
 		foreach (var track in project.Tracks)
 			foreach (var clip in track.Clips)
 			{ points.Add(clip.Start); points.Add(clip.End); }
-		if (project.Marks.In is { } m1) points.Add(m1);
-		if (project.Marks.Out is { } m2) points.Add(m2);
+		if (project.Marks.In is { } markIn) points.Add(markIn);
+		if (project.Marks.Out is { } markOut) points.Add(markOut);
 		long at = _viewer.Position;
 		// With nothing before or after the playhead, the jump goes to 0 or to the length.
 		long target = direction < 0
@@ -853,7 +853,7 @@ public sealed partial class ZendevanEditor : Window
 			return false;
 		var frame = _viewer.Position;
 		// An Out at or before the new In is dropped rather than kept, so In stays before Out.
-		if (!Run(new SetMarks(frame, project.Marks.Out is { } out_ && out_ > frame ? out_ : null)))
+		if (!Run(new SetMarks(frame, project.Marks.Out is { } markOut && markOut > frame ? markOut : null)))
 			return false;
 		Tell($"구간 시작 {Clock(frame)} · 끝 {KeyText("edit.out")} · 재생 · 내보내기가 이 구간만 합니다");
 		return true;
@@ -866,7 +866,7 @@ public sealed partial class ZendevanEditor : Window
 		// Out is set one frame past the playhead so the frame under it is included, capped at the
 		// length; for example at frame 99 of 100, Out becomes 100.
 		var frame = Math.Min(_viewer.Length, _viewer.Position + 1);
-		if (!Run(new SetMarks(project.Marks.In is { } in_ && in_ < frame ? in_ : null, frame)))
+		if (!Run(new SetMarks(project.Marks.In is { } markIn && markIn < frame ? markIn : null, frame)))
 			return false;
 		Tell($"구간 끝 {Clock(frame)} · 재생 · 내보내기가 이 구간만 합니다 · 반복을 켜면 되풀이합니다");
 		return true;
@@ -932,7 +932,7 @@ public sealed partial class ZendevanEditor : Window
 		var at = _viewer.Position;
 		// Only clips that start before the playhead are split; a clip starting exactly at it would
 		// give an empty left part.
-		var clips = ProjectQueries.ClipsAt(edit.Project, at, false).Where(x => x.Item2.Start < at).Select(x => x.Item2.Id).ToList();
+		var clips = ProjectQueries.ClipsAt(edit.Project, at, false).Where(x => x.Clip.Start < at).Select(x => x.Clip.Id).ToList();
 		// 그 자리의 클립 모두를 자른다 — 고른 것이 그 자리에 있으면 그것만 자른다.
 		var picked = clips.Where(id => _timeline.Picked.Contains(id)).ToList();
 		// If any picked clip is under the playhead only picked clips are cut; otherwise every clip

@@ -412,8 +412,8 @@ public sealed class ZendevanTimeline : FrameworkElement
 		// The shade and handles appear only when at least one of In or Out is set; MarkedRange
 		// supplies the other bound.
 		if (project.Marks.In is null && project.Marks.Out is null) return;
-		(long first_, long after) = ProjectQueries.MarkedRange(project);
-		double x1 = Math.Round(X(first_)), x2 = Math.Round(X(after));
+		(long from, long to) = ProjectQueries.MarkedRange(project);
+		double x1 = Math.Round(X(from)), x2 = Math.Round(X(to));
 		dc.DrawRectangle(MarkShade, null, new Rect(HeadWidth, 0, Math.Max(0, x1 - HeadWidth), ActualHeight));
 		dc.DrawRectangle(MarkShade, null, new Rect(x2, 0, Math.Max(0, ActualWidth - x2), ActualHeight));
 		dc.DrawRectangle(MarkBand, null, new Rect(x1, RulerHeight - 6, Math.Max(1, x2 - x1), 3));
@@ -728,8 +728,8 @@ public sealed class ZendevanTimeline : FrameworkElement
 		// its own edges.
 		HashSet<string> ids = ProjectQueries.LinkGroup(project, id).Select(c => c.Id).ToHashSet(StringComparer.Ordinal);
 		var targets = new List<long> { 0, _trimPlayhead };
-		if (project.Marks.In is { } ti) targets.Add(ti);
-		if (project.Marks.Out is { } to) targets.Add(to);
+		if (project.Marks.In is { } markIn) targets.Add(markIn);
+		if (project.Marks.Out is { } markOut) targets.Add(markOut);
 		foreach (Track track in project.Tracks)
 			foreach (Clip clip in track.Clips)
 				if (!ids.Contains(clip.Id)) { targets.Add(clip.Start); targets.Add(clip.End); }
@@ -754,8 +754,8 @@ public sealed class ZendevanTimeline : FrameworkElement
 	private (long Delta, long? SnapAt) Snap(Project project, List<Clip> clips, HashSet<string> moving, long raw)
 	{
 		var targets = new List<long> { 0, _playhead };
-		if (project.Marks.In is { } mi) targets.Add(mi);
-		if (project.Marks.Out is { } mo) targets.Add(mo);
+		if (project.Marks.In is { } markIn) targets.Add(markIn);
+		if (project.Marks.Out is { } markOut) targets.Add(markOut);
 		foreach (Track track in project.Tracks)
 			foreach (Clip clip in track.Clips)
 				if (!moving.Contains(clip.Id)) { targets.Add(clip.Start); targets.Add(clip.End); }
