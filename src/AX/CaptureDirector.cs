@@ -342,9 +342,9 @@ public sealed class CaptureDirector : IRegionOverlayHost
     private string? FrameText => _overlay is { } o ? FrameOf(o.CurrentFrame) : null;
 
     private static string? FrameOf(Rect frame) =>
-        frame.IsEmpty || frame.Width <= 0 ? null : AX.Settings.SettingsBook<CaptureSettings.State>.FormatFrame(frame.X, frame.Y, frame.Width, frame.Height);
+        frame.IsEmpty || frame.Width <= 0 ? null : SettingsBook<CaptureSettings.State>.FormatFrame(frame.X, frame.Y, frame.Width, frame.Height);
 
-    public void OpenSettings(System.Windows.Window owner, AX.Settings.SettingsPage page = AX.Settings.SettingsPage.Model)
+    public void OpenSettings(Window owner, SettingsPage page = SettingsPage.Model)
     {
         if (_settingsWindow is { } open && open.IsLoaded)
         {
@@ -806,7 +806,7 @@ public sealed class CaptureDirector : IRegionOverlayHost
             return button;
         }
 
-        Button CaptionButton(string tip, string icon, string style, System.Action act)
+        Button CaptionButton(string tip, string icon, string style, Action act)
         {
             var glyph = new System.Windows.Shapes.Path { Data = app?.TryFindResource(icon) as Geometry };
             if (app?.TryFindResource("CaptionGlyph") is Style glyphStyle) glyph.Style = glyphStyle;
@@ -1272,7 +1272,7 @@ public sealed class CaptureDirector : IRegionOverlayHost
         return Task.CompletedTask;
     }
 
-    public System.Action? AfterRecordingSaved { get; set; }
+    public Action? AfterRecordingSaved { get; set; }
 
     /// <summary>
     /// Tries the hardware encoder once per ffmpeg and encoder key; where it fails and the saved

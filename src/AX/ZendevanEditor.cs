@@ -57,9 +57,9 @@ public sealed partial class ZendevanEditor : Window
 	private readonly Button _redo;
 	private readonly Button _export;
 	private readonly Button _send;
-	private readonly System.Windows.Controls.Primitives.ToggleButton _loop;
-	private readonly System.Windows.Controls.Primitives.ToggleButton _selectionLoop;
-	private readonly System.Windows.Controls.Primitives.ScrollBar _timelineBar;
+	private readonly ToggleButton _loop;
+	private readonly ToggleButton _selectionLoop;
+	private readonly ScrollBar _timelineBar;
 	private readonly Path _playGlyph;
 	private readonly Func<bool> _recording;
 	private readonly CommonSettings? _common;
@@ -218,7 +218,7 @@ public sealed partial class ZendevanEditor : Window
 		_markOut = Transport(MarkGlyph("Icon.MarkOut"), "반복 구간(주황) 끝을 재생 위치로", "edit.selectionEnd", () => SetSelectionEnd());
 		var loopGlyph = Glyph(data: null, fill: false);
 		loopGlyph.Data = Find("Icon.Loop") as Geometry;
-		_loop = new System.Windows.Controls.Primitives.ToggleButton
+		_loop = new ToggleButton
 		{
 			Content = loopGlyph,
 			Width = 30, Height = 30, Focusable = false, IsChecked = true,
@@ -235,7 +235,7 @@ public sealed partial class ZendevanEditor : Window
 			Data = Find("Icon.LoopSelection") as Geometry
 		};
 		if (Find("Icon") is Style selectionIcon) selectionGlyph.Style = selectionIcon;
-		_selectionLoop = new System.Windows.Controls.Primitives.ToggleButton
+		_selectionLoop = new ToggleButton
 		{
 			Content = selectionGlyph,
 			Width = 34, Height = 30, Focusable = false, Margin = new Thickness(2, 0, 0, 0)
@@ -400,7 +400,7 @@ public sealed partial class ZendevanEditor : Window
 		+ $"· 내보낼 구간 {KeyText("edit.in")} {KeyText("edit.out")} · 되돌리기 {KeyText("edit.undo")}";
 	private static UIElement Gap(double width) => new Border { Width = width };
 
-	private static System.Windows.Shapes.Path MarkGlyph(string icon)
+	private static Path MarkGlyph(string icon)
 	{
 		var glyph = new Path
 		{
@@ -829,7 +829,7 @@ public sealed partial class ZendevanEditor : Window
 			return;
 		// 0 and the video length are always edit points, so jumping has a stop at each end even
 		// with no clips or marks.
-		var points = new System.Collections.Generic.SortedSet<long> { 0, _viewer.Length };
+		var points = new SortedSet<long> { 0, _viewer.Length };
 		foreach (var track in project.Tracks)
 			foreach (var clip in track.Clips)
 			{ points.Add(clip.Start); points.Add(clip.End); }

@@ -27,7 +27,7 @@ public sealed record ZendevanExplorerLook(
     /// or infinite sizes fall back to the defaults.
     /// </summary>
     public ZendevanExplorerLook Clean() => this with {
-        Mode = System.Array.IndexOf(Modes, Mode) >= 0 ? Mode : "list",
+        Mode = Array.IndexOf(Modes, Mode) >= 0 ? Mode : "list",
         ListSize = double.IsFinite(ListSize) ? Math.Clamp(ListSize, 0, 100) : 40,
         TileSize = ExplorerLook.ClampTreeTile(TileSize),
         TreeWidth = double.IsFinite(TreeWidth) ? Math.Clamp(TreeWidth, 110, 420) : 170,

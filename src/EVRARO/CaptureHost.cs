@@ -70,7 +70,7 @@ public static class CaptureHost
         Director.RunHotkeyAsync(id);
     }
 
-    private static async System.Threading.Tasks.Task ShotAsync(bool last)
+    private static async Task ShotAsync(bool last)
     {
         // Shot settings are reloaded before each screenshot so edits made in other processes take
         // effect.
@@ -107,19 +107,19 @@ public static class CaptureHost
     public static void AttachSignals(Window window)
     {
         var source = HwndSource.FromHwnd(new WindowInteropHelper(window).EnsureHandle());
-        source?.AddHook((System.IntPtr hwnd, int msg, System.IntPtr wParam, System.IntPtr lParam, ref bool handled) =>
+        source?.AddHook((IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled) =>
         {
             // Reacts only to signal code 3 from other processes, so this process's own broadcast
             // doesn't trigger a second reload.
             if (msg == ToolSignal.Message && wParam.ToInt32() == 3 &&
-                lParam.ToInt32() != System.Environment.ProcessId)
-                window.Dispatcher.BeginInvoke(new System.Action(() =>
+                lParam.ToInt32() != Environment.ProcessId)
+                window.Dispatcher.BeginInvoke(new Action(() =>
                 {
                     Common.Reload();
                     Relay?.Reload();
                     _director?.Overlay?.RefreshShortcutLabels();
                 }));
-            return System.IntPtr.Zero;
+            return IntPtr.Zero;
         });
     }
 }

@@ -17,7 +17,7 @@ public sealed class CaptureSettings : SettingsBook<CaptureSettings.State>
     /// audio at 192 kbps.
     /// </summary>
     public CaptureSettings(string folder = null)
-        : base(System.IO.Path.Combine(folder ?? SettingsFolder.Default, FileName), new State(new RecordingOptions(60, "h264_nvenc", true, false, 1, 1, "60h", 60, 0, false, "", "", 48000, 2, 192), false, [])) { }
+        : base(Path.Combine(folder ?? SettingsFolder.Default, FileName), new State(new RecordingOptions(60, "h264_nvenc", true, false, 1, 1, "60h", 60, 0, false, "", "", 48000, 2, 192), false, [])) { }
 
     public RecordingOptions Recording => Current.Recording;
     public bool CaptureCursor => Current.CaptureCursor;

@@ -13,7 +13,7 @@ public sealed class CaptureSettingsHost : CommonSettingsHost
     /// </summary>
     private static readonly IReadOnlyList<ShortcutDef> Rows;
 
-    public CaptureSettingsHost(CaptureDirector director, CommonSettings common, System.Func<HotkeyRelay> relay, System.Action<string> notify)
+    public CaptureSettingsHost(CaptureDirector director, CommonSettings common, Func<HotkeyRelay> relay, Action<string> notify)
         : base(common, relay, notify)
     {
         _director = director;
@@ -35,7 +35,7 @@ public sealed class CaptureSettingsHost : CommonSettingsHost
     /// Subscriptions go straight to the director, so handlers stay attached to it rather than to
     /// this host.
     /// </summary>
-    public override event System.EventHandler RecordingChanged
+    public override event EventHandler RecordingChanged
     {
         add => _director.RecordingChanged += value;
         remove => _director.RecordingChanged -= value;

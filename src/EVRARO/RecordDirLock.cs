@@ -19,19 +19,19 @@ public static class RecordDirLock
             .ToUpperInvariant();
         byte[] hash = SHA256.HashData(Encoding.UTF8.GetBytes(full));
         // Only the first 8 hash bytes are used, giving 16 hex characters after the fixed prefix.
-        return "Local\\EVRARO.RecordDir." + System.Convert.ToHexString(hash, 0, 8);
+        return "Local\\EVRARO.RecordDir." + Convert.ToHexString(hash, 0, 8);
     }
 
-    public static System.IDisposable TryTake(string directory)
+    public static IDisposable TryTake(string directory)
     {
-        var mutex = new System.Threading.Mutex(false, MutexName(directory));
+        var mutex = new Mutex(false, MutexName(directory));
         try
         {
             // A zero timeout makes this a non-blocking try; null means another holder already owns
             // the folder.
             if (mutex.WaitOne(0)) return new Hold(mutex);
         }
-        catch (System.Threading.AbandonedMutexException)
+        catch (AbandonedMutexException)
         {
             // An abandoned mutex is still owned by this thread once the exception is thrown, so it
             // counts as taken.
@@ -41,20 +41,20 @@ public static class RecordDirLock
         return null;
     }
 
-    private sealed class Hold : System.IDisposable
+    private sealed class Hold : IDisposable
     {
-        private System.Threading.Mutex _mutex;
+        private Mutex _mutex;
 
-        public Hold(System.Threading.Mutex mutex) => _mutex = mutex;
+        public Hold(Mutex mutex) => _mutex = mutex;
 
         public void Dispose()
         {
             // The exchange makes repeated or concurrent Dispose calls release the mutex at most
             // once.
-            var mutex = System.Threading.Interlocked.Exchange(ref _mutex, null);
+            var mutex = Interlocked.Exchange(ref _mutex, null);
             if (mutex is null) return;
             try { mutex.ReleaseMutex(); }
-            catch (System.ApplicationException) { /* 잠금이 없음 */ }
+            catch (ApplicationException) { /* 잠금이 없음 */ }
             mutex.Dispose();
         }
     }
