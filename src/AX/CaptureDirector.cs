@@ -60,7 +60,7 @@ public sealed class CaptureDirector : IRegionOverlayHost
     /// with the same settings. This starting value matches the default that OpenAsync uses when it
     /// is given no options.
     /// </summary>
-    private RecordingOptions _activeOptions = new(60, "h264_nvenc", true, false, 1d, 1d, "60h", 60, 0, false, "", "", 48000, 2, 192);
+    private RecordingOptions _activeOptions = RecordingOptions.Defaults;
     private readonly List<string> _audioWarnings = new();
 
     public CaptureDirector(CommonSettings common, CaptureSettings capture, string? settingsFolder = null, Action<Window>? attach = null)
@@ -185,7 +185,7 @@ public sealed class CaptureDirector : IRegionOverlayHost
         if (ToolPaths.IsMissing("ffmpeg") || ToolPaths.IsMissing("ffprobe"))
         {
             var toolError = new BundledToolMissingException(ToolPaths.IsMissing("ffmpeg") ? "ffmpeg" : "ffprobe",
-                Path.Combine(AppContext.BaseDirectory, @"tools"));
+                ToolPaths.Folder);
             CrashGuard.Log("tool-missing", toolError);
             Tell(toolError.Message);
             return [];
@@ -1073,7 +1073,7 @@ public sealed class CaptureDirector : IRegionOverlayHost
         var before = _rec.State;
         if (!_rec.TryEnter(via)) return;
         var continuing = via != RecordingState.Starting;
-        options ??= new RecordingOptions(60, "h264_nvenc", true, false, 1d, 1d, "60h", 60, 0, false, "", "", 48000, 2, 192);
+        options ??= RecordingOptions.Defaults;
         // A named preset replaces fps and reference bitrate. A bitrate of zero or less is then
         // worked out from the region size.
         if (EncodingProfile.Find(options.Preset) is { } preset)

@@ -102,8 +102,7 @@ internal sealed class DetachedOverlayHost : IRegionOverlayHost
     /// Never null here, unlike the interface's type; SaveRecording discards changes, so every read
     /// returns these same values.
     /// </summary>
-    public RecordingOptions SavedRecording { get; } =
-        new(60, "h264_nvenc", true, false, 1, 1, "60h", 60, 0, false, "", "", 48000, 2, 192);
+    public RecordingOptions SavedRecording { get; } = RecordingOptions.Defaults;
 
     public RecordingState RecordingState => RecordingState.Idle;
 

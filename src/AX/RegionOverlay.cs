@@ -24,8 +24,6 @@ public sealed class RegionOverlay : Window
     private const double Edge = 4;
     private const int WmExitSizeMove = 0x0232;
 
-    /// <summary>The director's own default, for a host that has no saved options yet.</summary>
-    private static readonly RecordingOptions Defaults = new(60, "h264_nvenc", true, false, 1d, 1d, "60h", 60, 0, false, "", "", 48000, 2, 192);
     private static readonly Brush IdleFrame = UiLook.Frozen(0x5A, 0x5A, 0x5A);
 
     private readonly IRegionOverlayHost _host;
@@ -186,7 +184,7 @@ public sealed class RegionOverlay : Window
     }
 
     public Task BeginRecordingAsync() =>
-        _host.StartRecordingAsync(PlannedRegion, (_host.SavedRecording ?? Defaults) with { CaptureCursor = _host.CaptureCursor });
+        _host.StartRecordingAsync(PlannedRegion, (_host.SavedRecording ?? RecordingOptions.Defaults) with { CaptureCursor = _host.CaptureCursor });
 
     public void PrepareCapture() => _frame.BorderBrush = UiLook.Red;
 
@@ -310,11 +308,11 @@ public sealed class RegionOverlay : Window
     }
 
     private void ShowPreset() =>
-        _preset.Content = EncodingProfile.Find((_host.SavedRecording ?? Defaults).Preset)?.ToString() ?? "화질";
+        _preset.Content = EncodingProfile.Find((_host.SavedRecording ?? RecordingOptions.Defaults).Preset)?.ToString() ?? "화질";
 
     private void PickPreset()
     {
-        var current = (_host.SavedRecording ?? Defaults).Preset;
+        var current = (_host.SavedRecording ?? RecordingOptions.Defaults).Preset;
         var menu = new ContextMenu { PlacementTarget = _preset, Placement = PlacementMode.Bottom };
         foreach (var preset in EncodingProfile.Presets.Concat(_host.UserPresets))
         {
@@ -331,14 +329,14 @@ public sealed class RegionOverlay : Window
 
     private void Choose(QualityPreset preset)
     {
-        _host.SaveRecording((_host.SavedRecording ?? Defaults) with { Preset = preset.Id, Fps = preset.Fps, ReferenceMbps = preset.ReferenceMbps });
+        _host.SaveRecording((_host.SavedRecording ?? RecordingOptions.Defaults) with { Preset = preset.Id, Fps = preset.Fps, ReferenceMbps = preset.ReferenceMbps });
         ShowPreset();
     }
 
     /// <summary>A small fps / Mbps form under the picker; the new preset heads the user's list (the cap drops the last) and is chosen.</summary>
     private void AskCustom()
     {
-        var saved = _host.SavedRecording ?? Defaults;
+        var saved = _host.SavedRecording ?? RecordingOptions.Defaults;
         var fps = new TextBox { Text = saved.Fps.ToString(), Width = 44 };
         var mbps = new TextBox { Text = saved.ReferenceMbps.ToString(), Width = 44, Margin = new Thickness(8, 0, 0, 0) };
         var popup = new Popup { PlacementTarget = _preset, Placement = PlacementMode.Bottom, StaysOpen = false };

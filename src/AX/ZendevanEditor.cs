@@ -186,7 +186,7 @@ public sealed partial class ZendevanEditor : Window
 		MinWidth = 760;
 		MinHeight = 480;
 		WindowStartupLocation = WindowStartupLocation.CenterScreen;
-		Background = Application.Current?.TryFindResource("BgBrush") as Brush ?? Frozen(0x1E, 0x1E, 0x1E);
+		Background = Application.Current?.TryFindResource("BgBrush") as Brush ?? BarBack;
 		AutomationProperties.SetAutomationId(this, "ZendevanEditor");
 		TitleBarTheme.Apply(this);
 
@@ -614,9 +614,7 @@ public sealed partial class ZendevanEditor : Window
 			// rate is the probed rate rounded, at least 1; for example 29.97 becomes 30 and 0.4
 			// becomes 1. A source with no video gets no profile.
 			var profile = probe.Profile ?? (probe.HasVideo
-				? new RecordingOptions(Math.Max(1, (int)Math.Round(probe.FrameRate.Value)),
-					"h264_nvenc", true, false, 1.0, 1.0, "60h", 60, 0, false, "", "",
-					48000, 2, 192)
+				? RecordingOptions.Defaults with { Fps = Math.Max(1, (int)Math.Round(probe.FrameRate.Value)) }
 				: null);
 			var edit = EditSession.FromVideo(path, probe, null, null, profile, null);
 			Attach(edit);

@@ -109,9 +109,9 @@ public static class CaptureHost
         var source = HwndSource.FromHwnd(new WindowInteropHelper(window).EnsureHandle());
         source?.AddHook((IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled) =>
         {
-            // Reacts only to signal code 3 from other processes, so this process's own broadcast
+            // Reacts only to SettingsSaved signals from other processes, so this process's own broadcast
             // doesn't trigger a second reload.
-            if (msg == ToolSignal.Message && wParam.ToInt32() == 3 &&
+            if (msg == ToolSignal.Message && wParam.ToInt32() == (int)ToolSignalKind.SettingsSaved &&
                 lParam.ToInt32() != Environment.ProcessId)
                 window.Dispatcher.BeginInvoke(new Action(() =>
                 {

@@ -17,7 +17,7 @@ public sealed class CaptureSettings : SettingsBook<CaptureSettings.State>
     /// audio at 192 kbps.
     /// </summary>
     public CaptureSettings(string folder = null)
-        : base(Path.Combine(folder ?? SettingsFolder.Default, FileName), new State(new RecordingOptions(60, "h264_nvenc", true, false, 1, 1, "60h", 60, 0, false, "", "", 48000, 2, 192), false, [])) { }
+        : base(Path.Combine(folder ?? SettingsFolder.Default, FileName), new State(RecordingOptions.Defaults, false, [])) { }
 
     public RecordingOptions Recording => Current.Recording;
     public bool CaptureCursor => Current.CaptureCursor;
@@ -150,8 +150,7 @@ public sealed class CaptureSettings : SettingsBook<CaptureSettings.State>
 
     public void RestoreNvidiaDefaults() => Commit(Current with
     {
-        Recording = ValidateRecording(new RecordingOptions(
-            60, "h264_nvenc", true, false, 1, 1, "60h", 60, 0, false, "", "", 48000, 2, 192)),
+        Recording = ValidateRecording(RecordingOptions.Defaults),
         CaptureCursor = false,
     });
 

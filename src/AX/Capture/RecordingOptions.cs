@@ -18,7 +18,11 @@ public sealed record RecordingOptions(
     string SystemDevice,
     int SampleRate,
     int Channels,
-    int AudioKbps);
+    int AudioKbps)
+{
+    /// <summary>60 fps on NVENC at the "60h" preset with system sound, 48 kHz stereo at 192 kbps: what RestoreNvidiaDefaults restores.</summary>
+    public static RecordingOptions Defaults { get; } = new(60, "h264_nvenc", true, false, 1, 1, "60h", 60, 0, false, "", "", 48000, 2, 192);
+}
 
 /// <summary>A named quality: frame rate and the bitrate a 1920x1080 region gets.</summary>
 public sealed record QualityPreset(string Id, int Fps, int ReferenceMbps)

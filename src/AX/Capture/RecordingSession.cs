@@ -19,8 +19,6 @@ namespace AX.Capture;
 /// </summary>
 public sealed partial class RecordingSession : IDisposable
 {
-    /// <summary>The options a recovered recording is joined with, since its own are not known.</summary>
-    private static readonly RecordingOptions Defaults = new(60, "h264_nvenc", true, false, 1, 1, "60h", 60, 0, false, "", "", 48000, 2, 192);
     private static readonly Regex Part = WorkFiles.Pattern;
     private static readonly Regex EncoderFault = new("encoder|nvenc", RegexOptions.IgnoreCase);
     private static readonly Regex DiskFault = new("No space|Permission denied", RegexOptions.IgnoreCase);
@@ -28,7 +26,7 @@ public sealed partial class RecordingSession : IDisposable
 
     /// <summary>The first segment's final path without ".mp4"; every segment's work files are named after it.</summary>
     private string? _stem;
-    private RecordingOptions _options = Defaults;
+    private RecordingOptions _options = RecordingOptions.Defaults;
     private int _segments;
     private string? _fallback;
     private bool _audioFailed;
@@ -41,7 +39,7 @@ public sealed partial class RecordingSession : IDisposable
         _video?.Dispose();
         _video = null;
         _stem = null;
-        _options = Defaults;
+        _options = RecordingOptions.Defaults;
         _segments = 0;
         _fallback = null;
         _audioFailed = false;
@@ -120,7 +118,7 @@ public sealed partial class RecordingSession : IDisposable
         foreach (var stem in stems)
         {
             // The options are not known: no profile is stored, so the editor reads the file as it is.
-            try { recovered.Add(await JoinAsync(stem, Defaults, false, problems)); }
+            try { recovered.Add(await JoinAsync(stem, RecordingOptions.Defaults, false, problems)); }
             catch (IOException ex) when (ex is not BundledToolMissingException)
             {
                 problems.Add($"{Path.GetFileName(stem)} 를 되살리지 못했습니다 · {ex.Message}");
