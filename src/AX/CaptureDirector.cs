@@ -139,11 +139,11 @@ public sealed class CaptureDirector : IRegionOverlayHost
     {
         // Hotkeys are ignored while a transition is running or a quit is under way, so a start
         // cannot race a stop that is still saving.
-        if (_busy || _closeRequested) return;
+        if (IsBusy || _closeRequested) return;
         switch (id)
         {
             case "record.start":
-                if (_recording || AX.Shot.ShotTaker.Busy) return;
+                if (IsRecording || AX.Shot.ShotTaker.Busy) return;
                 await ShowOverlay().BeginRecordingAsync();
                 break;
             case "record.pause": await PauseRecordingAsync(); break;
@@ -154,7 +154,7 @@ public sealed class CaptureDirector : IRegionOverlayHost
 
     public bool IsRecording => _rec.IsRecording;
     public bool IsPaused => _rec.IsPaused;
-    public bool IsBusy => _busy;
+    public bool IsBusy => _rec.IsBusy;
     public RecordingState RecordingState => _rec.State;
 
     public event EventHandler<RecordingStateChange>? RecordingStateChanged;
@@ -175,7 +175,7 @@ public sealed class CaptureDirector : IRegionOverlayHost
         // The first wait lets a recording that just ended release its files. The loop then polls
         // every half second until nothing is recording or busy, and gives up if a quit begins.
         await Task.Delay(1500);
-        while ((_recording || _busy) && !_closeRequested) await Task.Delay(500);
+        while ((IsRecording || IsBusy) && !_closeRequested) await Task.Delay(500);
         if (_closeRequested) return;
         await RecoverOrphansAsync();
     }
@@ -379,7 +379,7 @@ public sealed class CaptureDirector : IRegionOverlayHost
         if (_closeRequested) return;
         // While recording or busy, an in-app quit needs a second press within four seconds. A quit
         // from outside goes through at once.
-        if (NeedsSecondPress(_recording || _busy, DateTime.UtcNow <= _quitArmedUntil, fromOutside))
+        if (NeedsSecondPress(IsRecording || IsBusy, DateTime.UtcNow <= _quitArmedUntil, fromOutside))
         {
             _quitArmedUntil = DateTime.UtcNow + TimeSpan.FromSeconds(4);
             _overlay?.SetStatus("녹화 중입니다 · 한 번 더 누르면 저장하고 닫습니다");
@@ -387,8 +387,8 @@ public sealed class CaptureDirector : IRegionOverlayHost
         }
         _closeRequested = true;
         _overlay?.SetStatus("저장 후 종료 중…");
-        while (_busy) await Task.Delay(100);
-        if (_recording)
+        while (IsBusy) await Task.Delay(100);
+        if (IsRecording)
         {
             // _recordingPath is cleared so that a null afterwards shows the save failed. In that
             // case the quit is called off and the window stays open.
@@ -439,7 +439,7 @@ public sealed class CaptureDirector : IRegionOverlayHost
     public void QueueMemoryTrim()
     {
         // Restarting the timer debounces the trim, so it runs 5 seconds after the last request.
-        if (_recording || _busy || _closeRequested) return;
+        if (IsRecording || IsBusy || _closeRequested) return;
         _idleTrim.Stop();
         _idleTrim.Start();
     }
@@ -451,7 +451,7 @@ public sealed class CaptureDirector : IRegionOverlayHost
         _idleTrim.Stop();
         // The trim is skipped if work started in the meantime, or if either window is in front, to
         // avoid a visible pause.
-        if (_recording || _busy || _closeRequested || _editTab || (_overlay?.IsActive ?? false)) return;
+        if (IsRecording || IsBusy || _closeRequested || _editTab || (_overlay?.IsActive ?? false)) return;
         // CompactOnce resets itself after the next full blocking collection, so the large object
         // heap is compacted only by this collect.
         GCSettings.LargeObjectHeapCompactionMode = GCLargeObjectHeapCompactionMode.CompactOnce;
@@ -515,7 +515,7 @@ public sealed class CaptureDirector : IRegionOverlayHost
     {
         // The editor opens only when no tool is recording, nothing is busy and no quit is under
         // way.
-        if (IsRecording || ToolState.IsRecording || _busy || _closeRequested) return;
+        if (IsRecording || ToolState.IsRecording || IsBusy || _closeRequested) return;
         _overlay?.BreatheEdit(false);
         ShowEditWindow();
     }
@@ -537,7 +537,7 @@ public sealed class CaptureDirector : IRegionOverlayHost
         }
         // The callback lets the editor ask at any time whether recording or a transition is
         // running, in this tool or another.
-        var zendevan = new ZendevanEditor(OutputDirectory, () => ToolState.IsRecording || IsRecording || _busy, _common, _capture.EditLook);
+        var zendevan = new ZendevanEditor(OutputDirectory, () => ToolState.IsRecording || IsRecording || IsBusy, _common, _capture.EditLook);
         zendevan.LookChanged += (_, look) => SaveEditLook(look);
         _editWindow = zendevan;
         if (_overlay is { IsVisible: true } overlay) zendevan.Owner = overlay;
@@ -820,9 +820,6 @@ public sealed class CaptureDirector : IRegionOverlayHost
 
     // ── Recording ──────────
 
-    private bool _recording => _rec.IsRecording;
-    private bool _busy => _rec.IsBusy;
-
     private void HookRecording()
     {
         _rec.Changed += OnRecordingStateChanged;
@@ -911,8 +908,8 @@ public sealed class CaptureDirector : IRegionOverlayHost
 
     private async Task ToggleRecordingAsync()
     {
-        if (_busy || _closeRequested) return;
-        if (_recording) await StopRecordingAsync();
+        if (IsBusy || _closeRequested) return;
+        if (IsRecording) await StopRecordingAsync();
         else if (_overlay is not null) await _overlay.BeginRecordingAsync();
         else ShowOverlay();
     }
@@ -936,7 +933,7 @@ public sealed class CaptureDirector : IRegionOverlayHost
 
     public void FollowRecording(ScreenRegion region)
     {
-        if (_busy || _rec.State != RecordingState.Recording || !region.IsValid) return;
+        if (IsBusy || _rec.State != RecordingState.Recording || !region.IsValid) return;
         _session.Follow(region);
     }
 
@@ -944,7 +941,7 @@ public sealed class CaptureDirector : IRegionOverlayHost
 
     public async Task MoveRecordingAsync(ScreenRegion region)
     {
-        if (_busy || _closeRequested || !region.IsValid) return;
+        if (IsBusy || _closeRequested || !region.IsValid) return;
         if (_rec.State is RecordingState.Paused or RecordingState.Lost)
         {
             _activeRegion = region;
@@ -1069,7 +1066,7 @@ public sealed class CaptureDirector : IRegionOverlayHost
     {
         // TryEnter sets the transition state. The finally block puts back the earlier state
         // whenever the attempt does not reach Recording.
-        if (_busy || _closeRequested || !region.IsValid || _bridgeClose != null) return;
+        if (IsBusy || _closeRequested || !region.IsValid || _bridgeClose != null) return;
         var before = _rec.State;
         if (!_rec.TryEnter(via)) return;
         var continuing = via != RecordingState.Starting;
@@ -1172,7 +1169,7 @@ public sealed class CaptureDirector : IRegionOverlayHost
 
     private async Task PauseAsync(RecordingState settle, string status = "저장 중…", bool bridge = false)
     {
-        if (_busy || !_rec.TryEnter(RecordingState.Pausing)) return;
+        if (IsBusy || !_rec.TryEnter(RecordingState.Pausing)) return;
         _overlay?.SetStatus(status);
         // A bridge keeps audio recording and fills video with the last frame. If it fails, the
         // code falls through to a normal pause.
@@ -1219,7 +1216,7 @@ public sealed class CaptureDirector : IRegionOverlayHost
         // Waits for a bridge close already running. Stopping in the middle of one would find the
         // controller busy and do nothing.
         if (_bridgeClose is { } closing) await closing;
-        if (_busy || !_rec.TryEnter(RecordingState.Stopping)) return;
+        if (IsBusy || !_rec.TryEnter(RecordingState.Stopping)) return;
         string? failure = null;
         _overlay?.SetStatus("저장 중…");
         _elapsed.Stop();
@@ -1306,7 +1303,7 @@ public sealed class CaptureDirector : IRegionOverlayHost
     {
         if (_editWindow is not { } window) return true;
         // The editor is brought forward so the user can see and answer its close prompt.
-        if (!fromOutside && !window.IsVisible && !_recording) ShowEditTab(window);
+        if (!fromOutside && !window.IsVisible && !IsRecording) ShowEditTab(window);
         if (!AskEditorToClose(window, fromOutside)) return false;
         if (_editWindow == null) return true;
         _overlay?.SetStatus("편집 창이 내보내는 중입니다 · 끝나면 닫습니다");
