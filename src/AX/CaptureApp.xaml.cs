@@ -7,9 +7,9 @@ using AX.Ui;
 namespace AX;
 
 /// <summary>
-/// ZENDEVAN 的应用核心。
-/// 启动：单实例认领 + 命令入口 + 全局热键；已有实例在跑时把本次命令转交给它并退出；
-/// OnExit 干净收尾。
+/// The ZENDEVAN application. Startup claims the single instance, takes the command line and starts
+/// the global hotkeys; when another instance already runs, the command is handed to it and this one
+/// exits. OnExit cleans up.
 /// </summary>
 public partial class CaptureApp : System.Windows.Application
 {
@@ -23,7 +23,7 @@ public partial class CaptureApp : System.Windows.Application
         try { await StartAsync(e.Args); }
         catch (Exception ex)
         {
-            // 启动期异常：写进日志，并把错误告知用户
+            // A startup failure is logged and reported to the user.
             CrashGuard.Log("startup", ex);
             ProblemReporter.StartupFailed(ex);
             Shutdown(1);
@@ -33,7 +33,7 @@ public partial class CaptureApp : System.Windows.Application
     private async Task StartAsync(string[] args)
     {
         Bench.Mark("startup");
-        // 解析 CLI
+        // Command line
         string? framePath = null; bool recordMode = false;
         for (int i = 0; i < args.Length; i++)
         {
@@ -43,7 +43,7 @@ public partial class CaptureApp : System.Windows.Application
                 case "--frame": framePath = Next(); break;
                 // --tool takes a value that is consumed and ignored. A trailing flag with no value
                 // yields null.
-                case "--tool": Next(); break;   // 跳过其参数
+                case "--tool": Next(); break;
             }
             string? Next() => i + 1 < args.Length ? args[++i] : null;
         }
@@ -52,13 +52,13 @@ public partial class CaptureApp : System.Windows.Application
             ? new ToolMessage("record", Action: "start", Frame: framePath)
             : new ToolMessage("open-capture", Frame: framePath);
 
-        // 单实例认领
+        // Single-instance claim
         _host = ToolHost.Claim("zendevan", startTray: true);
         // A null host means another instance holds the claim, so this process forwards its command
         // and exits without hotkeys or tray.
         if (_host is null)
         {
-            // 别的实例在跑：本次命令转交给它后退出
+            // Another instance runs: hand this command to it and exit.
             await SecondInstance.HandOffAsync("zendevan", msg);
             Shutdown();
             return;
@@ -69,12 +69,12 @@ public partial class CaptureApp : System.Windows.Application
         _host.Listen(m =>
             Dispatcher.BeginInvoke(new Action(() => CaptureHost.OnToolMessage(m))));
         ToolSignal.Post(ToolSignalKind.StateChanged);
-        CaptureHost.StartHotkeys();   // 全局快捷键
+        CaptureHost.StartHotkeys();   // global hotkeys
 
-        // 会话结束前 flush 当前帧
+        // The current frame is saved before the Windows session ends.
         SessionEnding += (_, _) => CaptureHost.Director.FlushFrame();
 
-        // 恢复上次未正常收尾的录制残片
+        // Work files of recordings that did not finish last time are recovered.
         if (recordMode) CaptureHost.Director.RecoverOrphansAfterRecordingAsync();
         else CaptureHost.Director.RecoverOrphansAsync();
         // The parsed command goes through the same handler a second instance would hand off to, so
@@ -82,7 +82,7 @@ public partial class CaptureApp : System.Windows.Application
         CaptureHost.OnToolMessage(msg);
         if (recordMode)
         {
-            // 录制模式：预检与更新检查推迟到录制保存之后
+            // Record mode: the precheck and the update check wait until the recording is saved.
             CaptureHost.Director.AfterRecordingSaved = () =>
             {
                 CaptureHost.Director.PrecheckNvencAsync();
@@ -92,7 +92,7 @@ public partial class CaptureApp : System.Windows.Application
         }
         else
         {
-            // 启动预检与更新检查（fire-and-forget）
+            // The precheck and the update check run without being awaited.
             CaptureHost.Director.PrecheckNvencAsync();
             AppUpdate.CheckInBackground("ZENDEVAN", holdMark: false);
             ProblemReporter.CheckInBackground();
