@@ -316,10 +316,9 @@ public sealed class CaptureDirector : IRegionOverlayHost
     {
         get
         {
-            var region = _overlay?.PlannedRegion;
             // Falls back to a 1920×1080 region at the origin when there is no overlay or the
             // planned region is invalid.
-            return region is { IsValid: true } r ? r : new ScreenRegion(0, 0, 1920, 1080);
+            return _overlay?.PlannedRegion is { IsValid: true } r ? r : new ScreenRegion(0, 0, 1920, 1080);
         }
     }
 
@@ -328,9 +327,7 @@ public sealed class CaptureDirector : IRegionOverlayHost
         get
         {
             // A saved frame takes priority over the frame supplied by the caller.
-            var frame = _capture.Bounds;
-            if (frame is not null) return frame;
-            return GivenFrame;
+            return _capture.Bounds ?? GivenFrame;
         }
     }
     public void SaveSessionFrame(Rect bounds)
@@ -1203,11 +1200,10 @@ public sealed class CaptureDirector : IRegionOverlayHost
         }
         catch (Exception ex)
         {
-            var message = "저장 실패 · " + ex.Message;
             // A failed pause drops to Idle without saving. FollowRecordingForEdit then reports no
             // saved file, because the state did not come from Stopping.
             _rec.MoveTo(RecordingState.Idle, nameof(PauseAsync));
-            _overlay?.SetStatus(message);
+            _overlay?.SetStatus("저장 실패 · " + ex.Message);
         }
     }
 

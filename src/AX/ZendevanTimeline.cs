@@ -226,15 +226,13 @@ public sealed class ZendevanTimeline : FrameworkElement
 	{
 		get
 		{
-			double space = Lanes;
-			double frames = 1;
 			double totalPad = Length * 1.05;
 			FrameRate rate = _project?.Sequence.FrameRate ?? FrameRate.Default;
 			double padFrames = rate.RoundFrames(5);
 			// The fit scale shows the whole sequence plus 5% padding, and never less than 5
 			// seconds of frames or 1 frame. For example, 1000 lanes and 2000 frames give 1000 /
 			// 2100 ≈ 0.476 DIP per frame.
-			return space / Math.Max(frames, Math.Max(totalPad, padFrames));
+			return Lanes / Math.Max(1, Math.Max(totalPad, padFrames));
 		}
 	}
 

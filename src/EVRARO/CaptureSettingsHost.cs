@@ -43,9 +43,7 @@ public sealed class CaptureSettingsHost : CommonSettingsHost
 
     static CaptureSettingsHost()
     {
-        var rows = new List<ShortcutDef>();
         // Only shortcuts in the "녹화" and "창 전환" groups are shown, in the order of Shortcuts.All.
-        rows.AddRange(Shortcuts.All.Where(s => s.Group is "녹화" or "창 전환"));
-        Rows = [.. rows];
+        Rows = [.. Shortcuts.All.Where(s => s.Group is "녹화" or "창 전환")];
     }
 }
